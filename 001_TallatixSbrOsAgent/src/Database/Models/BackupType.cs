@@ -1,0 +1,7 @@
+namespace Tallatix.Sbr.OsAgent.Database.Models;
+
+public enum BackupType
+{
+    [Obsolete] Temporary,
+    Server
+}

@@ -1,0 +1,118 @@
+using Tallatix.Sbr.OsAgent.Infrastructure.Extensions;
+using Tallatix.Sbr.OsAgent.Infrastructure.PlatformInvoke.Structs;
+
+namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider.Models.FilesystemAttributes;
+
+internal class LinuxFilesystemAttributes(
+    DateTimeOffset accessTime,
+    DateTimeOffset modifyTime,
+    DateTimeOffset statusChangeTime,
+    DateTimeOffset? birthTime,
+    int accessPermission,
+    int userId,
+    int groupId,
+    bool isLink,
+    string? symlink,
+    bool isSupported,
+    FilesystemFlag? flags,
+    Dictionary<string, string> extendedAttributes)
+    : FilesystemAttributes
+{
+    public override FilesystemAttributeType Type { get; } = FilesystemAttributeType.Linux;
+    public override bool IsLink { get; } = isLink;
+    public override bool IsSupported { get; } = isSupported;
+    public DateTimeOffset AccessTime { get; } = accessTime;
+    public DateTimeOffset ModifyTime { get; } = modifyTime;
+    public DateTimeOffset StatusChangeTime { get; } = statusChangeTime;
+    /// <summary>
+    /// A birth time equal to the Unix epoch counts as unknown and is stored as null, so it drops
+    /// out of comparison.
+    /// </summary>
+    public DateTimeOffset? BirthTime { get; } = birthTime is not null && birthTime != DateTimeOffset.UnixEpoch ? birthTime : null;
+    public int AccessPermission { get; } = accessPermission;
+    public int UserId { get; } = userId;
+    public int GroupId { get; } = groupId;
+    public string? Symlink { get; } = symlink;
+    public FilesystemFlag? Flags { get; } = flags;
+    public Dictionary<string, string> ExtendedAttributes { get; } = extendedAttributes;
+
+    protected override bool Equals(FilesystemAttributes? other)
+    {
+        if (other is null)
+        {
+            return false;
+        }
+
+        // Attributes from a different platform throw instead of comparing as unequal; a null
+        // argument returns false.
+        if (other is not LinuxFilesystemAttributes otherAttributes)
+        {
+            throw new InvalidCastException($"Object '{other?.Type}' is not '{typeof(LinuxFilesystemAttributes)}'");
+        }
+
+        return Equals(otherAttributes);
+    }
+
+    public override int GetHashCode()
+    {
+        return HashCode.Combine(ModifyTime, StatusChangeTime, BirthTime, AccessPermission, UserId, GroupId);
+    }
+
+    /// <summary>
+    /// Access time, flags and extended attributes are left out, so reading a file or changing only
+    /// those never marks it as changed.
+    /// </summary>
+    private bool Equals(LinuxFilesystemAttributes other)
+    {
+        // Times use the precision-tolerant helper rather than exact equality.
+        if (!DateTimeExtensions.EqualsMillisecondsOrSecondsPrecision(ModifyTime, other.ModifyTime))
+        {
+            return false;
+        }
+
+        if (!DateTimeExtensions.EqualsMillisecondsOrSecondsPrecision(StatusChangeTime, other.StatusChangeTime))
+        {
+            return false;
+        }
+
+        // Birth time is checked only when both sides have one, so a missing value on either side
+        // never makes them unequal.
+        if (BirthTime.HasValue)
+        {
+            if (other.BirthTime.HasValue)
+            {
+                if (!DateTimeExtensions.EqualsMillisecondsOrSecondsPrecision(BirthTime.Value, other.BirthTime.Value))
+                {
+                    return false;
+                }
+            }
+        }
+
+        if (AccessPermission != other.AccessPermission)
+        {
+            return false;
+        }
+
+        if (UserId != other.UserId)
+        {
+            return false;
+        }
+
+        if (GroupId != other.GroupId)
+        {
+            return false;
+        }
+
+        if (IsLink != other.IsLink)
+        {
+            return false;
+        }
+
+        if (Symlink != other.Symlink)
+        {
+            return false;
+        }
+
+        return true;
+    }
+}

@@ -1,0 +1,13 @@
+namespace Tallatix.Sbr.OsAgent.Services.BackupService.DataSources
+{
+    /// <summary>
+    /// Builds the data source plan for the given backup roots.
+    /// </summary>
+    interface IBackupDataSourceFactory
+    {
+        /// <summary>
+        /// Async because picking a source may need checks before the plan is ready.
+        /// </summary>
+        Task<BackupDataSourcePlan> CreateAsync(IReadOnlyList<DirectoryWithIncludes> pathsToBackup, CancellationToken cancellationToken);
+    }
+}
