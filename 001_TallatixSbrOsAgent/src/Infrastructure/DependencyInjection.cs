@@ -1,6 +1,5 @@
 using System.Net.NetworkInformation;
 using Akka.Actor;
-using AlphaVSS;
 using Akka.Streams;
 using Microsoft.FeatureManagement;
 
@@ -38,6 +37,8 @@ internal static class DependencyInjection
         // whole container.
         services.AddSingleton(ActorSystem.Create("system"));
 
+        // The tasks in process, one list shared by TaskExecutor and App.
+        services.AddSingleton(new List<string>());
         services.AddSingleton<ITaskExecutor, TaskExecutor>();
         services.AddSingleton<IHeartBeatService, HeartBeatService>();
 

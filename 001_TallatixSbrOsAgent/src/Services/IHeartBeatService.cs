@@ -1,5 +1,3 @@
-using Tallatix.Sbr.OsAgent.Services.RestClientService;
-
 namespace Tallatix.Sbr.OsAgent.Services;
 
 /// <summary>
@@ -8,19 +6,17 @@ namespace Tallatix.Sbr.OsAgent.Services;
 internal interface IHeartBeatService
 {
     /// <summary>
-    /// Should be called after the registration in order to update rest client in the service.
+    /// Starts to send the server heart beat, one every heartbeat interval until the token is
+    /// cancelled or the service is stopped.
     /// </summary>
-    /// <param name="restClient">Rest client.</param>
-    void Initialize(IRestClient restClient);
-
-    /// <summary>
-    /// Starts to send the server heart beat.
-    /// </summary>
-    void Start();
+    /// <param name="cancellationToken">Cancellation token.</param>
+    /// <returns>The task.</returns>
+    Task InitAsync(CancellationToken cancellationToken);
 
     /// <summary>
     /// Sends the last heartbeat and stops the service.
     /// </summary>
+    /// <param name="cancellationToken">Cancellation token.</param>
     /// <returns>The task.</returns>
-    Task StopAsync();
+    Task SendApplicationTerminatedSignalAsync(CancellationToken cancellationToken);
 }

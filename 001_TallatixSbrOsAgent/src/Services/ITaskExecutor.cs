@@ -1,5 +1,3 @@
-using Tallatix.Sbr.OsServer.Models;
-
 namespace Tallatix.Sbr.OsAgent.Services;
 
 /// <summary>
@@ -8,16 +6,10 @@ namespace Tallatix.Sbr.OsAgent.Services;
 public interface ITaskExecutor
 {
     /// <summary>
-    /// Initialize the service.
+    /// Polls the server for tasks and runs each new one, until the token is cancelled or the server
+    /// no longer knows the agent.
     /// </summary>
-    /// <param name="cancellationToken">Cancellation token. Do not cancel the tasks if we are shutting down.</param>
-    void Initialize(CancellationToken cancellationToken);
-
-    /// <summary>
-    /// Execute the given task.
-    /// </summary>
-    /// <param name="task">Task to be executed.</param>
-    /// <param name="featureToggles">Input dictionary that contains feature toggle definitions.</param>
+    /// <param name="stoppingToken">Cancellation token. Do not cancel the tasks if we are shutting down.</param>
     /// <returns>Asynchronous task.</returns>
-    Task ExecuteTaskAsync(NextTaskResponse task, Dictionary<string, bool> featureToggles);
+    Task FetchLoopAsync(CancellationToken stoppingToken);
 }

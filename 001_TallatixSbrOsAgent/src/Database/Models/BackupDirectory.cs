@@ -17,7 +17,7 @@ public class BackupDirectory
     /// <summary>
     /// Nullable in the database since the attributes migration.
     /// </summary>
-    public string AttributesMetadata { get; init; }
+    public string? AttributesMetadata { get; init; }
 
-    public string ProtectedObjectGuid { get; init; }
+    public string? ProtectedObjectGuid { get; init; }
 }

@@ -21,7 +21,7 @@ public class BackupFile
 
     public DateTime LastModificationUtc { get; init; }
 
-    public string AttributesMetadata { get; init; }
+    public string? AttributesMetadata { get; init; }
 
-    public string ProtectedObjectGuid { get; init; }
+    public string? ProtectedObjectGuid { get; init; }
 }

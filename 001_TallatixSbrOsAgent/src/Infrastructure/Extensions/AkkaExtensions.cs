@@ -63,7 +63,7 @@ public static class AkkaExtensions
                 catch (Exception exception)
                 {
                     await asyncExceptionMapper(exception, value);
-                    return (null as TOut, exception);
+                    return (value: null as TOut, exception);
                 }
             })
             .Where(w =>
@@ -104,7 +104,7 @@ public static class AkkaExtensions
     /// Every stage failure is logged with the flow name and stops the stream; there is no resume or
     /// restart.
     /// </summary>
-    public static Attributes CreateNamedFailSupervisionStrategy(ILogger logger, string className, string methodName, string flowName)
+    public static Attributes CreateNamedFailSupervisionStrategy(this ILogger logger, string className, string methodName, string flowName)
     {
         return ActorAttributes.CreateSupervisionStrategy(exception =>
         {

@@ -13,7 +13,7 @@ internal static class DateTimeExtensions
         return dateTimeOffset.ToUnixTimeMilliseconds();
     }
     
-    public static DateTimeOffset UnixMillisecondsToDateTimeOffset(long milliseconds)
+    public static DateTimeOffset UnixMillisecondsToDateTimeOffset(this long milliseconds)
     {
         // Same instant, but expressed with this machine's local offset rather than UTC.
         return new DateTimeOffset(DateTimeOffset.FromUnixTimeMilliseconds(milliseconds).LocalDateTime);
@@ -42,7 +42,7 @@ internal static class DateTimeExtensions
         }
     }
 
-    public static bool EqualsMillisecondsOrSecondsPrecision(DateTime a, DateTime b)
+    public static bool EqualsMillisecondsOrSecondsPrecision(this DateTime a, DateTime b)
     {
         return EqualsMillisecondsOrSecondsPrecision(new DateTimeOffset(a), new DateTimeOffset(b));
     }

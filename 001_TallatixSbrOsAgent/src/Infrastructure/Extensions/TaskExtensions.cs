@@ -11,7 +11,7 @@ public static class TaskExtensions
     /// Cancellation ends the wait early without throwing, so callers must check the token
     /// themselves afterwards.
     /// </summary>
-    public static async Task DelayNotFail(TimeSpan time, CancellationToken cancellationToken)
+    public static async Task DelayNotFail(this TimeSpan time, CancellationToken cancellationToken)
     {
         try
         {

@@ -27,7 +27,7 @@ public static class JsonHelper
     /// Returns null for null or empty input. Otherwise the "Type" property, read case-sensitively,
     /// picks the concrete class, and an unknown or missing type throws.
     /// </summary>
-    internal static FilesystemAttributes? ToFilesystemAttributes(string attributesMetadata)
+    internal static FilesystemAttributes? ToFilesystemAttributes(this string attributesMetadata)
     {
         if (string.IsNullOrEmpty(attributesMetadata))
         {
@@ -36,7 +36,7 @@ public static class JsonHelper
         
         var rawAttributesMetadata = JObject.Parse(attributesMetadata);
         var value = (rawAttributesMetadata.GetValue("Type") ?? throw new InvalidOperationException("Can't get type of attributes '" + attributesMetadata + "'")).ToObject<FilesystemAttributeType>();
-        var result = value switch
+        FilesystemAttributes result = value switch
         {
             FilesystemAttributeType.Windows => rawAttributesMetadata.ToObject<WindowsFilesystemAttributes>() ??
                                            throw new SerializationException(

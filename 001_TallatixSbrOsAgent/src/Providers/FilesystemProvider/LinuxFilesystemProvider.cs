@@ -239,7 +239,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
         /// </summary>
         private async Task<ImmutableHashSet<string>> GetRemoteFilesystemsAsync(CancellationToken cancellationToken)
         {
-            MountInformations? mounts = await _systemProcessProvider.GetMountInformations(cancellationToken);
+            FindmntOutput? mounts = await _systemProcessProvider.GetMountInformations(cancellationToken);
             return mounts.Filesystems
                 .Where(w => w.UUID == null)
                 .Select(s => s.Target)

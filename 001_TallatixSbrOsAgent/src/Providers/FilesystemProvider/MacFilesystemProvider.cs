@@ -201,7 +201,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             try
             {
                 Dictionary<string, string> result = new Dictionary<string, string>();
-                string[] names = MacPlatformInvoke.Listxattr(filename);
+                string[] names = MacPlatformInvoke.Listxattr(filename).ToArray();
                 foreach (string attributeName in names)
                 {
                     string value = Convert.ToBase64String(MacPlatformInvoke.Getxattr(filename, attributeName));
@@ -212,7 +212,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             }
             catch (Exception ex)
             {
-                _taskContext.Logger.Debug(nameof(MacOperatingSystemProvider), nameof(GetExtendedAttributes), ex, "Can't get extended attributes for '{Path}'", filename);
+                _taskContext.Logger.Debug(nameof(MacFilesystemProvider), nameof(GetExtendedAttributes), ex, "Can't get extended attributes for '{Path}'", filename);
                 return new Dictionary<string, string>();
             }
         }

@@ -57,7 +57,7 @@ internal class Logger : ILogger
                 rollingInterval: RollingInterval.Day,
                 rollOnFileSizeLimit: true,
                 retainedFileCountLimit: properties.FileCount,
-                hooks: new EarlyCompressHook(properties.Path, properties.FileCount));
+                hooks: new EarlyCompressHook(properties.Path, properties.FileCount ?? int.MaxValue));
 
         if (properties.Console)
             configuration.WriteTo.Console(formatter: consoleTemplateFormatter);

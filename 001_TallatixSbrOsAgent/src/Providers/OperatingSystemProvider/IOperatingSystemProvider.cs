@@ -1,3 +1,5 @@
+using Tallatix.Sbr.OsServer.Models;
+
 namespace Tallatix.Sbr.OsAgent.Providers.OperatingSystemProvider;
 
 /// <summary>
@@ -11,4 +13,19 @@ internal interface IOperatingSystemProvider
     /// <param name="cancellationToken">Cancellation token.</param>
     /// <returns>System variant.</returns>
     Task<OperatingSystemVariant> GetSystemVariantAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The variant as the server names it: Desktop or Server; any other value throws.
+    /// </summary>
+    async Task<OperatingSystemVariantResult> GetOperatingSystemVariantAsync(CancellationToken cancellationToken)
+    {
+        return new OperatingSystemVariantResult(await GetSystemVariantAsync(cancellationToken) switch
+        {
+            OperatingSystemVariant.Desktop => OSVariant.Desktop,
+            OperatingSystemVariant.Server => OSVariant.Server,
+            var value => throw new ArgumentOutOfRangeException($"Incorrect value for '{nameof(OperatingSystemVariant)}' '{value}'")
+        });
+    }
 }
+
+internal record OperatingSystemVariantResult(OSVariant OsVariant);

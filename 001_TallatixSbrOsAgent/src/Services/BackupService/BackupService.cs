@@ -5,14 +5,11 @@ using Akka.Streams;
 using Akka.Streams.Dsl;
 using Akka.Streams.Supervision;
 using Microsoft.FeatureManagement;
-using Tallatix.Sbr.OsAgent.Configuration;
-using Tallatix.Sbr.OsAgent.Constants;
 using Tallatix.Sbr.OsAgent.Contexts.TaskProcessing;
 using Tallatix.Sbr.OsAgent.Database.Models;
 using Tallatix.Sbr.OsAgent.Infrastructure.Exceptions;
 using Tallatix.Sbr.OsAgent.Infrastructure.Extensions;
 using Tallatix.Sbr.OsAgent.Infrastructure.Helpers;
-using Tallatix.Sbr.OsAgent.Infrastructure.Settings.Options;
 using Tallatix.Sbr.OsAgent.Infrastructure.Streams;
 using Tallatix.Sbr.OsAgent.Models;
 using Tallatix.Sbr.OsAgent.Providers.ErrorHandler;
@@ -308,7 +305,7 @@ internal class BackupService : IBackupService
 
                 // Only new or changed directories are queued for creation. Others are expected to
                 // be known already.
-                if (item.isDirectory && item.filteredObject is { BackupAction: BackupAction.BackupNewObject or BackupAction.ModifyStatistics })
+                if (item.isDirectory && item.filteredObject is { BackupAction: BackupAction.Add or BackupAction.Update })
                 {
                     var parentGuid = Helpers.GetParentProtectedObjectGuid(item.path, directoriesCache);
                     pathsToCreate.Add((item.path, parentGuid));

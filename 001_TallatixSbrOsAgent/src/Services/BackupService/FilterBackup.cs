@@ -5,6 +5,7 @@ using Tallatix.Sbr.OsAgent.Infrastructure.Utils.FilesystemPatternMatcher;
 using Tallatix.Sbr.OsAgent.Models;
 using Tallatix.Sbr.OsAgent.Providers.FilesystemProvider;
 using Tallatix.Sbr.OsAgent.Providers.FilesystemProvider.Models;
+using Tallatix.Sbr.OsAgent.Providers.FilesystemProvider.Models.FilesystemAttributes;
 
 namespace Tallatix.Sbr.OsAgent.Services.BackupService;
 
@@ -60,7 +61,7 @@ internal class FilterBackup : IFilterBackup
         if (dbBackupDirectory == null) // Add new
             return new FilteredObject(directoryInfo, directoryAttributes, BackupAction.Add);
 
-        var dbFilesystemAttributes = ((Blake3MetadataJson?)dbBackupDirectory.AttributesMetadata)!
+        var dbFilesystemAttributes = dbBackupDirectory.AttributesMetadata
             .ToFilesystemAttributes();
         // A stored time matching only to whole seconds still counts as unchanged; any attribute
         // difference forces an update.
@@ -101,7 +102,7 @@ internal class FilterBackup : IFilterBackup
         if (dbBackupFile == null) // Add new
             return new FilteredObject(fileInfo, fileAttributes, BackupAction.Add);
 
-        var dbFilesystemAttributes = ((Blake3MetadataJson?)dbBackupFile.AttributesMetadata)!
+        var dbFilesystemAttributes = dbBackupFile.AttributesMetadata
             .ToFilesystemAttributes();
 
         try

@@ -77,10 +77,10 @@ internal class Flows
                 })
             .Where(w =>
             {
-                // Only Deleted or Missing objects continue. Any other file dropped here has its
+                // Only new or changed objects (Add, Update) continue. Any other file dropped here has its
                 // processing mark released, since it will never reach ConfirmBackupFlow, which
                 // releases it otherwise.
-                if (w.BackupAction is BackupAction.Deleted or BackupAction.Missing)
+                if (w.BackupAction is BackupAction.Add or BackupAction.Update)
                 {
                     return true;
                 }

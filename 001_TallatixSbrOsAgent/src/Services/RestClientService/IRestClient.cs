@@ -1,9 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Tallatix.Sbr.OsAgent.Services.RestClientService.Exceptions;
-using Tallatix.Sbr.OsAgent.Services.RestClientService.Filters;
 using Tallatix.Sbr.OsAgent.Services.RestClientService.Models;
-using Tallatix.Sbr.OsAgent.Util;
 using Tallatix.Sbr.OsServer.Models;
 
 namespace Tallatix.Sbr.OsAgent.Services.RestClientService;
@@ -14,13 +12,17 @@ namespace Tallatix.Sbr.OsAgent.Services.RestClientService;
 /// </summary>
 internal interface IRestClient
 {
+    /// <summary>
+    /// How the connection to the server is made, as App logs it at start.
+    /// </summary>
+    RestClientConfiguration Configuration { get; }
     Task<RegisterResponse> AuthRegisterAsync(RegisterRequest request, CancellationToken cancellationToken);
     Task<ReRegisterResponse> AuthReRegisterAsync(ReRegisterRequest request, CancellationToken cancellationToken);
     /// <summary>
     /// featureToggles may be null while notSupportedOptions is typed non-null, so callers must
     /// null-check only the toggles.
     /// </summary>
-    Task<(NextTaskResponse nextTaskResponse, List<string> notSupportedOptions, List<NextTaskFeatureToggleDTO>? featureToggles)> GetNextTaskCatchAllAsync(CancellationToken cancellationToken);
+    Task<(NextTaskResponse? NewTask, List<string>? RunningTasks, List<NextTaskFeatureToggleDTO>? FeatureToggles)> GetNextTaskCatchAllAsync(CancellationToken cancellationToken);
     Task TaskSendStateAsync(string taskGuid, TaskStateType type, List<TaskStateErrorCodeDTO> errorCodes, DateTimeOffset? timeStamp, CancellationToken cancellationToken);
     /// <summary>
     /// Unlike the overload above, this one takes no task guid, so the task it reports on is left to
@@ -39,7 +41,7 @@ internal interface IRestClient
     /// Both tuple elements are strings, so swapping them still compiles; keep the protected object
     /// guid first.
     /// </summary>
-    Task ProtectedObjectsTransferFinishedAsync(List<(string protectedObjectGuid, string transferGuid)> guids, CancellationToken cancellationToken);
+    Task ProtectedObjectsTransferFinishedAsync(List<(string PoGuid, string PovGuid)> guids, CancellationToken cancellationToken);
     Task<List<ProtectedObjectFileMetadataResponse>> ProtectedObjectMetadataBatchSendAsync(List<FileMetadataRequest> metadataRequestList, CancellationToken cancellationToken);
     Task<ProtectedObjectDTO> ProtectedObjectsGetAsync(string objectGuid, CancellationToken cancellationToken);
     Task TaskSendBackupProgressAsync(BackupTaskProgressRequest request, CancellationToken cancellationToken);

@@ -88,6 +88,11 @@ internal class RestClient : IRestClient
         _getNextTaskPolicy = CreateNextTaskHandlePolicy();
     }
 
+    public RestClientConfiguration Configuration => new(
+        AcceptInvalidCertificate: true,
+        ProxyEnabled: Uri.TryCreate(_configuration.ServerAddress, UriKind.Absolute, out var uri) && !HttpClient.DefaultProxy.IsBypassed(uri),
+        AuthenticationRequired: HttpClient.DefaultProxy.Credentials is not null);
+
     public delegate IRestClient Factory(IOperatingSystemProvider osProvider, ILogger logger,
         ITokenManager tokenManager, string taskGuid, string serverAddress);
 

@@ -1,5 +1,4 @@
 using Tallatix.Sbr.OsAgent.Models;
-using Tallatix.Sbr.OsAgent.Services.Restore;
 using Tallatix.Sbr.OsServer.Models;
 
 namespace Tallatix.Sbr.OsAgent.Services.RestoreService;

@@ -1,6 +1,5 @@
 using Tallatix.Sbr.OsAgent.Models;
 using Tallatix.Sbr.OsServer.Models;
-using Tallatix.Sbr.OsAgent.Services.Partitions;
 
 namespace Tallatix.Sbr.OsAgent.Services.Server;
 
@@ -29,7 +28,7 @@ internal interface IServerService
     /// The tuple order matches IRestClient.ProtectedObjectsTransferFinishedAsync: protected object
     /// guid first, then transfer guid.
     /// </summary>
-    Task FinishFileTransferBatchAsync(List<(string protectedObjectGuid, string transferGuid)> guids, CancellationToken cancellationToken);
+    Task FinishFileTransferBatchAsync(List<(string PoGuid, string PovGuid)> guids, CancellationToken cancellationToken);
     Task SendBackupProgressAsync(BackupTaskProgressRequest request, CancellationToken cancellationToken);
     Task SendRestoreProgressAsync(RestoreTaskProgressRequest request, CancellationToken cancellationToken);
 
@@ -42,8 +41,8 @@ internal interface IServerService
     /// filesystemObjectGuid may be null on input, and each result carries its own optional
     /// MetadataError, so check every entry.
     /// </summary>
-    Task<List<(string protectedObjectGuid, string transferGuid, string fileName, MetadataError? error)>> SendDirectoriesAsync(
-        List<(string path, string parentGuid, string? filesystemObjectGuid, DateTime changedTime)> items,
+    Task<List<(string Path, string? ParentGuid, string ProtectedObjectGuid, MetadataError? Error)>> SendDirectoriesAsync(
+        List<(string DirName, string? ParentGuid, string? Attributes, DateTime LastModificationTimeUtc)> items,
         CancellationToken cancellationToken);
 
     Task DeleteDirectoryAsync(string protectedObjectGuid, CancellationToken cancellationToken);

@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
+using Tallatix.Sbr.OsAgent.Services.RestClientService.Exceptions;
 using Tallatix.Sbr.OsAgent.Contexts.TaskProcessing;
-using Tallatix.Sbr.OsAgent.Infrastructure.Constants;
 using Tallatix.Sbr.OsAgent.Infrastructure.Extensions;
 using Tallatix.Sbr.OsAgent.Infrastructure.Streams;
 using Tallatix.Sbr.OsAgent.Models;
@@ -124,7 +124,7 @@ internal class ServerService : IServerService
         return new RestoreObject(guid, lastBatch, metadata, stream);
     }
 
-    public async Task FinishFileTransferBatchAsync(List<(string TransferGuid, string error)> guids,
+    public async Task FinishFileTransferBatchAsync(List<(string PoGuid, string PovGuid)> guids,
         CancellationToken cancellationToken)
     {
         await _restClient.ProtectedObjectsTransferFinishedAsync(guids, cancellationToken);
@@ -148,9 +148,9 @@ internal class ServerService : IServerService
         return _restClient.ProtectedObjectGetChildren(protectedObjectGuid, cancellationToken, filteredObjects);
     }
 
-    public async Task<List<(string DirName, string? ParentGuid, string
+    public async Task<List<(string Path, string? ParentGuid, string
         ProtectedObjectGuid, MetadataError? Error)>> SendDirectoriesAsync(
-        List<(string DirName, string? ParentGuid, string Attributes, DateTime LastModificationTimeUtc)> items,
+        List<(string DirName, string? ParentGuid, string? Attributes, DateTime LastModificationTimeUtc)> items,
         CancellationToken cancellationToken)
     {
         var request = items.Select(s => new DirMetadataRequest

@@ -196,10 +196,10 @@ internal static class CliHelper
         var tokenManager = serviceProvider.GetRequiredService<ITokenManager>();
         var factory = serviceProvider.GetRequiredService<RestClient.Factory>();
         var restClient = factory.Invoke(
-            operatingSystemProvider: operatingSystemProvider,
+            osProvider: operatingSystemProvider,
             logger: logger,
             tokenManager: tokenManager,
-            userAgent: "APP",
+            taskGuid: "APP",
             serverAddress: serverAddress
         );
         RegisterResponse? registerResponse = null;
@@ -259,7 +259,7 @@ internal static class CliHelper
                 serverAddress: serverAddress,
                 agentGuid: registerResponse.AgentGuid,
                 agentSecret: registerResponse.AgentSecret,
-                agentName: name
+                name: name
             );
         }
         else
@@ -271,7 +271,7 @@ internal static class CliHelper
                 serverAddress: serverAddress,
                 agentGuid: agentGuid,
                 agentSecret: reRegisterResponse.AgentSecret,
-                agentName: name
+                name: name
             );
         }
     }

@@ -6,6 +6,7 @@ namespace Tallatix.Sbr.OsAgent.Infrastructure.PlatformInvoke.Structs;
 [Flags]
 internal enum FilesystemFlag : ulong
 {
+    FS_NONE = 0x00000000,
     FS_SECRM_FL = 0x00000001,
     FS_UNRM_FL = 0x00000002,
     FS_COMPR_FL = 0x00000004,

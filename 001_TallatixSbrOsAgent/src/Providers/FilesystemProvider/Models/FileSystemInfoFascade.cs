@@ -33,9 +33,12 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider.Models
 
         public DateTime LastAccessTimeUtc { get; init; }
 
-        public FileSystemInfo ResolveLinkTarget(bool returnFinalTarget)
+        public bool Exists => _fileSystemInfo.Exists;
+
+        public FileSystemInfoFascade? ResolveLinkTarget(bool returnFinalTarget)
         {
-            return _fileSystemInfo.ResolveLinkTarget(returnFinalTarget);
+            var target = _fileSystemInfo.ResolveLinkTarget(returnFinalTarget);
+            return target is null ? null : new FileSystemInfoFascade(target, null);
         }
 
 

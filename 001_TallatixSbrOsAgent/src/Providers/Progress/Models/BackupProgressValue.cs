@@ -1,4 +1,3 @@
-using Tallatix.Sbr.OsAgent.Extensions;
 using Tallatix.Sbr.OsServer.Models;
 
 namespace Tallatix.Sbr.OsAgent.Providers.Progress.Models;

@@ -4,7 +4,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.Progress.Models;
 /// Progress value that can be updated.
 /// </summary>
 /// <typeparam name="T">Type of the progress value.</typeparam>
-public interface IProgressValue<in T>
+public interface IProgressValue<in T> : IProgressPercentValue
 {
     /// <summary>
     /// Clears the delta of the progress.

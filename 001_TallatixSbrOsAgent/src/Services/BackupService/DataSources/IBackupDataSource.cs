@@ -14,7 +14,7 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService.DataSources
         /// Each emitted entry carries the include rules that matched its root, so filtering can
         /// apply them later.
         /// </summary>
-        Source<(FileSystemInfoFascade fileSystemInfoFascade, List<RulePair> includeRules), Akka.NotUsed> CreateSource(IReadOnlyList<DirectoryWithIncludes> pathsToBackup, CancellationToken cancellationToken);
+        Source<(FileSystemInfoFascade fileSystemInfo, List<RulePair> globalIncludeRules), Akka.NotUsed> CreateSource(IReadOnlyList<BackupService.DirectoryWithIncludes> pathsToBackup, CancellationToken cancellationToken);
         Task ProcessDeletedObjectsAsync(List<RulePair> includeRules, List<RulePair> excludeRules, CancellationToken cancellationToken);
     }
 }

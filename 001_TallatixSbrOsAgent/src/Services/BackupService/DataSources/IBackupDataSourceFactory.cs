@@ -8,6 +8,6 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService.DataSources
         /// <summary>
         /// Async because picking a source may need checks before the plan is ready.
         /// </summary>
-        Task<BackupDataSourcePlan> CreateAsync(IReadOnlyList<DirectoryWithIncludes> pathsToBackup, CancellationToken cancellationToken);
+        Task<BackupDataSourcePlan> CreateAsync(IReadOnlyList<BackupService.DirectoryWithIncludes> pathsToBackup, CancellationToken cancellationToken);
     }
 }

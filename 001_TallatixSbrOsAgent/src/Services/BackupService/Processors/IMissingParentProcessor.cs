@@ -10,6 +10,6 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService.Processors
         /// <summary>
         /// Returns a new list of roots and leaves the input list as it is.
         /// </summary>
-        List<DirectoryWithIncludes> GetNewPathsToBackup(List<DirectoryWithIncludes> pathsToBackup);
+        List<BackupService.DirectoryWithIncludes> GetNewPathsToBackup(List<BackupService.DirectoryWithIncludes> pathsToBackup);
     }
 }

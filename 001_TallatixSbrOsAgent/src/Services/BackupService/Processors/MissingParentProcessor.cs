@@ -44,14 +44,14 @@ internal class MissingParentProcessor : IMissingParentProcessor
             });
     }
 
-    public List<DirectoryWithIncludes> GetNewPathsToBackup(List<DirectoryWithIncludes> pathsToBackup)
+    public List<BackupService.DirectoryWithIncludes> GetNewPathsToBackup(List<BackupService.DirectoryWithIncludes> pathsToBackup)
     {
         if (_missingPaths.Count <= 0)
         {
             return [];
         }
 
-        var result = new List<DirectoryWithIncludes>();
+        var result = new List<BackupService.DirectoryWithIncludes>();
 
         foreach (var missingPath in _missingPaths)
         {

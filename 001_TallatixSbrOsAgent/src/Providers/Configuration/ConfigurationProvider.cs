@@ -5,7 +5,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Tallatix.Sbr.OsAgent.Infrastructure.Helpers;
 
-namespace Tallatix.Sbr.OsAgent.Providers;
+namespace Tallatix.Sbr.OsAgent.Providers.Configuration;
 
 [JsonObject(MemberSerialization.OptIn)]
 internal class ConfigurationProvider : IConfigurationProvider
@@ -34,6 +34,9 @@ internal class ConfigurationProvider : IConfigurationProvider
     public TimeSpan SendProgressInterval { get; } = TimeSpan.FromMinutes(1);
     public TimeSpan SendHeartBeatInterval { get; } = TimeSpan.FromMinutes(1);
     public int RetryCount { get; } = 5;
+    public TimeSpan ServerTimeout { get; } = TimeSpan.FromMinutes(10);
+    public TimeSpan WaitingTimeSpan { get; } = TimeSpan.FromSeconds(5);
+    public TimeSpan NoSpaceOnStagingWaitTime { get; } = TimeSpan.FromMinutes(1);
 
     public static ConfigurationProvider Load()
     {
@@ -53,10 +56,22 @@ internal class ConfigurationProvider : IConfigurationProvider
         return JsonConvert.DeserializeObject<ConfigurationProvider>(content) ?? throw new InvalidOperationException("Can't deserialize configuration");
     }
 
-    private static string GetFilename()
+    internal static string GetFilename()
     {
         var assemblyName = Assembly.GetExecutingAssembly().GetName().Name ?? throw new InvalidOperationException("Can't get assembly name");
-        return Path.Combine(PathHelper.AppDataPath, $"{assemblyName}.cfg");
+        // Hidden by a leading dot outside Windows (see ApplicationMigration.HideFiles).
+        return Path.Combine(PathHelper.AppDataPath, OperatingSystem.IsWindows() ? $"{assemblyName}.cfg" : $".{assemblyName}.cfg");
+    }
+
+    /// <summary>
+    /// Removes a configuration that holds no registration, such as the one written by
+    /// SetServerCertificate during a registration that failed.
+    /// </summary>
+    public void DeleteEmptyConfiguration()
+    {
+        var path = GetFilename();
+        if (!Load().IsRegistered && File.Exists(path))
+            File.Delete(path);
     }
 
     public void SetAgentCredentials(string serverAddress, string agentGuid, string agentSecret, string name)

@@ -1,0 +1,34 @@
+using Tallatix.Sbr.OsAgent.Providers.ErrorHandler;
+using Tallatix.Sbr.OsAgent.Providers.Logger;
+using Tallatix.Sbr.OsAgent.Services;
+
+namespace Tallatix.Sbr.OsAgent.Contexts.TaskProcessing;
+
+/// <summary>
+/// Scoped context. TaskExecutor calls Initialize right after creating the task's scope, before it
+/// resolves any service of the task, because those services read TaskGuid and Logger when built.
+/// </summary>
+internal class TaskProcessingContext(AppLogger appLogger, IErrorHandler errorHandler) : ITaskProcessingContext
+{
+    private IDatabaseService? _database;
+
+    public string TaskGuid { get; private set; } = "APP";
+
+    public ILogger Logger { get; private set; } = appLogger;
+
+    public IErrorHandler ErrorHandler { get; } = errorHandler;
+
+    public IDatabaseService Database => _database ?? throw new InvalidOperationException("No task runs in this scope");
+
+    public CancellationTokenSource CancellationTokenSource { get; private set; } = new();
+
+    public DateTimeOffset? TimeStamp { get; set; }
+
+    public void Initialize(string taskGuid, ILogger logger, IDatabaseService database, CancellationTokenSource cancellationTokenSource)
+    {
+        TaskGuid = taskGuid;
+        Logger = logger;
+        _database = database;
+        CancellationTokenSource = cancellationTokenSource;
+    }
+}

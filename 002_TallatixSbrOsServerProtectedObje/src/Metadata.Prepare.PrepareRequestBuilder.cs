@@ -1,0 +1,43 @@
+namespace Tallatix.Sbr.OsServer.Metadata.Prepare
+{
+    using Microsoft.Kiota.Abstractions;
+    using Microsoft.Kiota.Abstractions.Extensions;
+    using Microsoft.Kiota.Abstractions.Serialization;
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Threading;
+    using System.Threading.Tasks;
+    /// <summary>
+    /// Builds and executes requests for operations under /metadata/prepare
+    /// </summary>
+    public class PrepareRequestBuilder : BaseRequestBuilder 
+    {
+        /// <summary>
+        /// Instantiates a new prepareRequestBuilder and sets the default values.
+        /// </summary>
+        /// <param name="pathParameters">Path parameters for the request</param>
+        /// <param name="requestAdapter">The request adapter to use to execute the requests.</param>
+        public PrepareRequestBuilder(Dictionary<string, object> pathParameters, IRequestAdapter requestAdapter) : base(requestAdapter, "{+baseurl}/metadata/prepare", pathParameters) {
+        }
+        /// <summary>
+        /// Sends a POST request to /metadata/prepare
+        /// </summary>
+        /// <param name="cancellationToken">Cancellation token to use when cancelling requests</param>
+        /// <param name="requestConfiguration">Configuration for the request such as headers, query parameters, and middleware options.</param>
+        public async Task<global::Tallatix.Sbr.OsServer.Models.AsyncJobGuidResponse?> PostAsync(Action<RequestConfiguration<DefaultQueryParameters>>? requestConfiguration = default, CancellationToken cancellationToken = default) {
+            var requestInfo = ToPostRequestInformation(requestConfiguration);
+            return await RequestAdapter.SendAsync<global::Tallatix.Sbr.OsServer.Models.AsyncJobGuidResponse>(requestInfo, global::Tallatix.Sbr.OsServer.Models.AsyncJobGuidResponse.CreateFromDiscriminatorValue, default, cancellationToken).ConfigureAwait(false);
+        }
+        /// <summary>
+        /// Builds the POST request to /metadata/prepare
+        /// </summary>
+        /// <returns>A <see cref="RequestInformation"/></returns>
+        public RequestInformation ToPostRequestInformation(Action<RequestConfiguration<DefaultQueryParameters>>? requestConfiguration = default) {
+            var requestInfo = new RequestInformation(Method.POST, UrlTemplate, PathParameters);
+            requestInfo.Configure(requestConfiguration);
+            requestInfo.Headers.TryAdd("Accept", "application/json");
+            return requestInfo;
+        }
+    }
+}

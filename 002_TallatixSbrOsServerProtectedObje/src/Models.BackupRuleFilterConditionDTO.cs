@@ -1,0 +1,55 @@
+namespace Tallatix.Sbr.OsServer.Models
+{
+    using Microsoft.Kiota.Abstractions.Extensions;
+    using Microsoft.Kiota.Abstractions.Serialization;
+    using System;
+    using System.Collections.Generic;
+    /// <summary>
+    /// A condition of a backup rule filter.
+    /// </summary>
+    public class BackupRuleFilterConditionDTO : IAdditionalDataHolder, IParsable 
+    {
+        /// <summary>Stores additional data not described in the OpenAPI description found when deserializing. Can be used for serialization as well.</summary>
+        public IDictionary<string, object> AdditionalData { get; set; }
+        /// <summary>The comparator property</summary>
+        public BackupRuleFilterComparator? Comparator { get; set; }
+        /// <summary>The value property</summary>
+        public string? Value { get; set; }
+        /// <summary>
+        /// Instantiates a new backupRuleFilterConditionDTO and sets the default values.
+        /// </summary>
+        public BackupRuleFilterConditionDTO() {
+            AdditionalData = new Dictionary<string, object>();
+        }
+        /// <summary>
+        /// Creates a new instance of the appropriate class based on discriminator value
+        /// </summary>
+        /// <param name="parseNode">The parse node to use to read the discriminator value and create the object</param>
+        public static BackupRuleFilterConditionDTO CreateFromDiscriminatorValue(IParseNode parseNode) {
+            if(parseNode == null)
+                throw new ArgumentNullException(nameof(parseNode));
+            return new BackupRuleFilterConditionDTO();
+        }
+        /// <summary>
+        /// The deserialization information for the current model
+        /// </summary>
+        /// <returns>A IDictionary&lt;string, Action&lt;IParseNode&gt;&gt;</returns>
+        public virtual IDictionary<string, Action<IParseNode>> GetFieldDeserializers() {
+            return new Dictionary<string, Action<IParseNode>> {
+                { "comparator", n => { Comparator = n.GetEnumValue<BackupRuleFilterComparator>(); } },
+                { "value", n => { Value = n.GetStringValue(); } },
+            };
+        }
+        /// <summary>
+        /// Serializes information the current object
+        /// </summary>
+        /// <param name="writer">Serialization writer to use to serialize this model</param>
+        public virtual void Serialize(ISerializationWriter writer) {
+            if(writer == null)
+                throw new ArgumentNullException(nameof(writer));
+            writer.WriteEnumValue<BackupRuleFilterComparator>("comparator", Comparator);
+            writer.WriteStringValue("value", Value);
+            writer.WriteAdditionalData(AdditionalData);
+        }
+    }
+}

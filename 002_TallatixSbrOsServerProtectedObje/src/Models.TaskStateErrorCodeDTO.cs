@@ -1,0 +1,55 @@
+namespace Tallatix.Sbr.OsServer.Models
+{
+    using Microsoft.Kiota.Abstractions.Extensions;
+    using Microsoft.Kiota.Abstractions.Serialization;
+    using System;
+    using System.Collections.Generic;
+    /// <summary>
+    /// An error code of a task and how many objects failed with it.
+    /// </summary>
+    public class TaskStateErrorCodeDTO : IAdditionalDataHolder, IParsable 
+    {
+        /// <summary>Stores additional data not described in the OpenAPI description found when deserializing. Can be used for serialization as well.</summary>
+        public IDictionary<string, object> AdditionalData { get; set; }
+        /// <summary>The code property</summary>
+        public int? Code { get; set; }
+        /// <summary>The count property</summary>
+        public int? Count { get; set; }
+        /// <summary>
+        /// Instantiates a new taskStateErrorCodeDTO and sets the default values.
+        /// </summary>
+        public TaskStateErrorCodeDTO() {
+            AdditionalData = new Dictionary<string, object>();
+        }
+        /// <summary>
+        /// Creates a new instance of the appropriate class based on discriminator value
+        /// </summary>
+        /// <param name="parseNode">The parse node to use to read the discriminator value and create the object</param>
+        public static TaskStateErrorCodeDTO CreateFromDiscriminatorValue(IParseNode parseNode) {
+            if(parseNode == null)
+                throw new ArgumentNullException(nameof(parseNode));
+            return new TaskStateErrorCodeDTO();
+        }
+        /// <summary>
+        /// The deserialization information for the current model
+        /// </summary>
+        /// <returns>A IDictionary&lt;string, Action&lt;IParseNode&gt;&gt;</returns>
+        public virtual IDictionary<string, Action<IParseNode>> GetFieldDeserializers() {
+            return new Dictionary<string, Action<IParseNode>> {
+                { "code", n => { Code = n.GetIntValue(); } },
+                { "count", n => { Count = n.GetIntValue(); } },
+            };
+        }
+        /// <summary>
+        /// Serializes information the current object
+        /// </summary>
+        /// <param name="writer">Serialization writer to use to serialize this model</param>
+        public virtual void Serialize(ISerializationWriter writer) {
+            if(writer == null)
+                throw new ArgumentNullException(nameof(writer));
+            writer.WriteIntValue("code", Code);
+            writer.WriteIntValue("count", Count);
+            writer.WriteAdditionalData(AdditionalData);
+        }
+    }
+}
