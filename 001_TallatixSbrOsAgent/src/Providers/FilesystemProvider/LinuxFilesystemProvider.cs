@@ -174,6 +174,9 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
                     SetExtendedAttributes(fullPath, restoreAttributes.ExtendedAttributes);
                 }
 
+                File.SetLastWriteTimeUtc(fullPath, restoreAttributes.ModifyTime.UtcDateTime);
+                File.SetLastAccessTimeUtc(fullPath, restoreAttributes.AccessTime.UtcDateTime);
+
                 // Setting flags like "immutability" can cause subsequent file system operations to become disabled, so setting them should be the last task performed
                 if (restoreAttributes.Flags != FilesystemFlag.FS_NONE)
                 {

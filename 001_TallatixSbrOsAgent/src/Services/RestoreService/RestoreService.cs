@@ -143,6 +143,9 @@ internal class RestoreService : IRestoreService
             var filePath = Path.Combine(protectedObject.Path!, protectedObject.Name!);
             await using var file = File.Open(filePath, FileMode.Create, FileAccess.Write);
             await stream.CopyToAsync(file, cancellationToken);
+            // Written out before the attributes, so the last write does not move the restored
+            // modification time.
+            await file.FlushAsync(cancellationToken);
 
             if (!IsTheSameFilesystems(protectedObject))
             {
