@@ -99,15 +99,19 @@ public class RestoreTests(ServiceFixture service) : IClassFixture<ServiceFixture
     [Fact]
     public async Task AgentsOwnFilesAndFolders_AreNeverOverwritten()
     {
-        var dataFolderName = Path.GetFileName(service.DataPath);
-        var lookalike = Path.Combine(_base, dataFolderName);
+        var lookalike = Path.Combine(_base, Path.GetFileName(service.DataPath));
         Directory.CreateDirectory(lookalike);
+        File.WriteAllText(Path.Combine(lookalike, "osagent.properties"), "osagent.logs.level=FATAL");
         File.WriteAllText(Path.Combine(lookalike, ".sbr-osagent.cfg"), "not a configuration");
         var configuration = File.ReadAllBytes(Path.Combine(service.DataPath, ".sbr-osagent.cfg"));
+        var guid = await BackupAsync(lookalike);
+        var held = (await service.Server.GetAsync($"/stub/agents/{service.AgentGuid}/objects")).AsArray().Select(o => (string?)o!["path"]);
+        Assert.Contains(Path.Combine(lookalike, "osagent.properties"), held);
 
-        var task = await RestoreAsync(await BackupAsync(lookalike), "Overwrite", Path.GetDirectoryName(service.DataPath));
+        var task = await RestoreAsync(guid, "Overwrite", Path.GetDirectoryName(service.DataPath));
 
         Assert.Equal("Running", (string?)task["states"]![0]!["type"]);
+        Assert.False(File.Exists(Path.Combine(service.DataPath, "osagent.properties")));
         Assert.Equal(configuration, File.ReadAllBytes(Path.Combine(service.DataPath, ".sbr-osagent.cfg")));
         Assert.True(ConfigurationProvider.Load().IsRegistered);
     }
