@@ -1,4 +1,3 @@
-using Tallatix.Sbr.OsServer.Enums;
 using Tallatix.Sbr.OsServer.Models;
 
 using Tallatix.Sbr.OsAgent.Providers.FilesystemProvider.Models;

@@ -185,13 +185,7 @@ internal static class CliHelper
             throw new InvalidOperationException("Can't determine operating system");
         var operatingSystemProvider = serviceProvider.GetRequiredService<IOperatingSystemProvider>();
         // Variant values other than Desktop and Server throw instead of being sent.
-        var osVariant =  await operatingSystemProvider.GetSystemVariantAsync(cancellationToken)
-            switch
-            {
-                OperatingSystemVariant.Desktop => OSVariant.Desktop,
-                OperatingSystemVariant.Server => OSVariant.Server,
-                var value => throw new ArgumentOutOfRangeException($"Incorrect value for '{nameof(OperatingSystemVariant)}' '{value}'")
-            };
+        var osVariant = (await operatingSystemProvider.GetOperatingSystemVariantAsync(cancellationToken)).OsVariant;
         var logger = serviceProvider.GetRequiredService<AppLogger>();
         var tokenManager = serviceProvider.GetRequiredService<ITokenManager>();
         var factory = serviceProvider.GetRequiredService<RestClient.Factory>();

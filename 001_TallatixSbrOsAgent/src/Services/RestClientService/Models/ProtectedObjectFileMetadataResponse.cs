@@ -6,9 +6,3 @@ namespace Tallatix.Sbr.OsAgent.Services.RestClientService.Models;
 /// The server's answer for one file whose metadata was sent.
 /// </summary>
 internal record ProtectedObjectFileMetadataResponse(string TransferGuid, string? ProtectedObjectGuid, MetadataError? Error, bool TransferNeeded);
-
-/// <summary>
-/// Connection settings of a RestClient: the server certificate is pinned on first use whatever its
-/// chain says, and requests follow the system proxy (HTTPS_PROXY and the like).
-/// </summary>
-internal record RestClientConfiguration(bool AcceptInvalidCertificate, bool ProxyEnabled, bool AuthenticationRequired);
