@@ -8,15 +8,21 @@ namespace Tallatix.Sbr.OsAgent.Contexts.TaskProcessing;
 /// Scoped context. TaskExecutor calls Initialize right after creating the task's scope, before it
 /// resolves any service of the task, because those services read TaskGuid and Logger when built.
 /// </summary>
-internal class TaskProcessingContext(AppLogger appLogger, IErrorHandler errorHandler) : ITaskProcessingContext
+internal class TaskProcessingContext : ITaskProcessingContext
 {
     private IDatabaseService? _database;
 
+    public TaskProcessingContext(AppLogger appLogger, IErrorHandler errorHandler)
+    {
+        Logger = appLogger;
+        ErrorHandler = errorHandler;
+    }
+
     public string TaskGuid { get; private set; } = "APP";
 
-    public ILogger Logger { get; private set; } = appLogger;
+    public ILogger Logger { get; private set; }
 
-    public IErrorHandler ErrorHandler { get; } = errorHandler;
+    public IErrorHandler ErrorHandler { get; }
 
     public IDatabaseService Database => _database ?? throw new InvalidOperationException("No task runs in this scope");
 

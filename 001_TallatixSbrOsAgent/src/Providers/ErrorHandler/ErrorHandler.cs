@@ -66,9 +66,9 @@ internal class ErrorHandler : IErrorHandler
                 return ErrorCode.ServerNoSpaceOnStagging;
             case IOException ioException:
                 var code = ioException.HResult & 0xFFFF;
-                if (code is ErrorDiskFull || (!OperatingSystem.IsWindows() && code is UnixNoSpace))
+                if ((OperatingSystem.IsWindows() && code is ErrorDiskFull) || (!OperatingSystem.IsWindows() && code is UnixNoSpace))
                     return ErrorCode.SystemNoSpace;
-                if (code is ErrorSharingViolation or ErrorLockViolation)
+                if (OperatingSystem.IsWindows() && code is ErrorSharingViolation or ErrorLockViolation)
                     return ErrorCode.SystemUsedByAnotherProcess;
                 break;
         }

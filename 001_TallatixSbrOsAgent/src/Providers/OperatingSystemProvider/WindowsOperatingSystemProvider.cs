@@ -38,7 +38,7 @@ internal class WindowsOperatingSystemProvider : IOperatingSystemProvider
         // If the query returns several objects, the last ProductType read wins; if it returns
         // none, the value stays null and the method throws.
         foreach (var o in wmi.Get())
-            operatingSystemProductType = (ProductType?)o.GetPropertyValue(WmiProductTypeProperty);
+            operatingSystemProductType = (ProductType?)(uint?)o.GetPropertyValue(WmiProductTypeProperty);
 
         return operatingSystemProductType ??
                throw new InvalidOperationException("Can't determine operating system type");

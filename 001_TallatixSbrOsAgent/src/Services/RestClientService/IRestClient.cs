@@ -19,8 +19,8 @@ internal interface IRestClient
     Task<RegisterResponse> AuthRegisterAsync(RegisterRequest request, CancellationToken cancellationToken);
     Task<ReRegisterResponse> AuthReRegisterAsync(ReRegisterRequest request, CancellationToken cancellationToken);
     /// <summary>
-    /// featureToggles may be null while notSupportedOptions is typed non-null, so callers must
-    /// null-check only the toggles.
+    /// NewTask, RunningTasks and FeatureToggles may each be null, so callers must null-check every
+    /// element.
     /// </summary>
     Task<(NextTaskResponse? NewTask, List<string>? RunningTasks, List<NextTaskFeatureToggleDTO>? FeatureToggles)> GetNextTaskCatchAllAsync(CancellationToken cancellationToken);
     Task TaskSendStateAsync(string taskGuid, TaskStateType type, List<TaskStateErrorCodeDTO> errorCodes, DateTimeOffset? timeStamp, CancellationToken cancellationToken);

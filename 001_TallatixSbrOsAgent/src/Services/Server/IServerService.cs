@@ -26,7 +26,7 @@ internal interface IServerService
     Task<ProtectedObjectDTO> GetObjectAsync(string guid, CancellationToken cancellationToken);
     /// <summary>
     /// The tuple order matches IRestClient.ProtectedObjectsTransferFinishedAsync: protected object
-    /// guid first, then transfer guid.
+    /// guid first, then protected object version guid.
     /// </summary>
     Task FinishFileTransferBatchAsync(List<(string PoGuid, string PovGuid)> guids, CancellationToken cancellationToken);
     Task SendBackupProgressAsync(BackupTaskProgressRequest request, CancellationToken cancellationToken);
@@ -38,7 +38,7 @@ internal interface IServerService
         CancellationToken cancellationToken);
 
     /// <summary>
-    /// filesystemObjectGuid may be null on input, and each result carries its own optional
+    /// ParentGuid and Attributes may be null on input, and each result carries its own optional
     /// MetadataError, so check every entry.
     /// </summary>
     Task<List<(string Path, string? ParentGuid, string ProtectedObjectGuid, MetadataError? Error)>> SendDirectoriesAsync(

@@ -6,7 +6,12 @@ namespace Tallatix.Sbr.OsAgent.Infrastructure.Utils.CLIParser;
 /// <summary>
 /// A command-line error; Program prints its message on stderr and the usage on stdout.
 /// </summary>
-internal class CliParserException(string message) : Exception(message);
+internal class CliParserException : Exception
+{
+    public CliParserException(string message) : base(message)
+    {
+    }
+}
 
 /// <summary>
 /// Parsed options of T, or the first error met.

@@ -5,9 +5,14 @@ namespace Tallatix.Sbr.OsAgent.Services.RestClientService.Extensions;
 /// <summary>
 /// Per-request timeout, applied by TimeoutDelegatingHandler (the HttpClient itself never times out).
 /// </summary>
-internal class TimeoutRequestOption(TimeSpan timeout) : IRequestOption
+internal class TimeoutRequestOption : IRequestOption
 {
-    public TimeSpan Timeout { get; } = timeout;
+    public TimeSpan Timeout { get; }
+
+    public TimeoutRequestOption(TimeSpan timeout)
+    {
+        Timeout = timeout;
+    }
 }
 
 internal static class RequestOptionExtensions

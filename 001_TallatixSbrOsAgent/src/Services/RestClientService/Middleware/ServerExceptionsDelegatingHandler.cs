@@ -13,13 +13,20 @@ namespace Tallatix.Sbr.OsAgent.Services.RestClientService.Middleware;
 /// (the upload resumes at N), 408 and 504 into ServerTimeoutException, and any other 4xx/5xx with
 /// the body {"errorCode": …, "message": …} into ServerException.
 /// </summary>
-internal class ServerExceptionsDelegatingHandler(
-    ILogger logger,
-    IConfigurationProvider configuration,
-    IOperatingSystemProvider osProvider,
-    ITokenManager tokenManager) : DelegatingHandler
+internal class ServerExceptionsDelegatingHandler : DelegatingHandler
 {
     private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web);
+
+    private readonly ILogger _logger;
+
+    public ServerExceptionsDelegatingHandler(
+        ILogger logger,
+        IConfigurationProvider configuration,
+        IOperatingSystemProvider osProvider,
+        ITokenManager tokenManager)
+    {
+        _logger = logger;
+    }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
@@ -53,7 +60,7 @@ internal class ServerExceptionsDelegatingHandler(
             }
 
             errorResponse ??= new ErrorResponse(null, string.IsNullOrEmpty(body) ? response.ReasonPhrase : body);
-            logger.Debug(nameof(ServerExceptionsDelegatingHandler), nameof(SendAsync),
+            _logger.Debug(nameof(ServerExceptionsDelegatingHandler), nameof(SendAsync),
                 "Server answered {StatusCode} for '{Uri}': {ErrorCode} {Message}", (int)response.StatusCode,
                 request.RequestUri, errorResponse.ErrorCode, errorResponse.Message);
             throw new ServerException(errorResponse, (int)response.StatusCode);
