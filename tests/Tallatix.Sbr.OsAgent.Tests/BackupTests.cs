@@ -10,9 +10,15 @@ namespace Tallatix.Sbr.OsAgent.Tests;
 /// folder of its own: nested folders, a file larger than one 16 MiB chunk, an empty file, a
 /// symlink, a file with a user xattr and an unusual mode, and a *.log file that the policy excludes.
 /// </summary>
-public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
+public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>, IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "sbr-osagent-tests", "bk-" + Guid.NewGuid().ToString("N")[..8], "data");
+    private readonly string _root = Path.Combine(TestEnvironment.RunPath, "bk-" + Guid.NewGuid().ToString("N")[..8], "data");
+
+    public void Dispose()
+    {
+        if (Directory.Exists(Path.GetDirectoryName(_root)))
+            Directory.Delete(Path.GetDirectoryName(_root)!, recursive: true);
+    }
 
     private static readonly string[] Files = ["a.txt", "big.bin", "empty.txt", "link", "sub/deep/d.txt"];
 
@@ -107,8 +113,15 @@ public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         await BackupAsync();
 
         await service.Server.Http.PutAsync("/stub/feature-toggles/ChangesRuleProcessing?enabled=true", null);
-        var task = await BackupAsync(exclude: "**/*.bin", ruleModifiedAt: 1800000000000);
-        await service.Server.Http.PutAsync("/stub/feature-toggles/ChangesRuleProcessing?enabled=false", null);
+        JsonNode task;
+        try
+        {
+            task = await BackupAsync(exclude: "**/*.bin", ruleModifiedAt: 1800000000000);
+        }
+        finally
+        {
+            await service.Server.Http.PutAsync("/stub/feature-toggles/ChangesRuleProcessing?enabled=false", null);
+        }
 
         Assert.Equal("PartialSuccess", State(task));
         Assert.Equal(["a.txt", "empty.txt", "link", "skip.log", "sub/deep/d.txt"], await CatalogFilesAsync());
@@ -137,17 +150,24 @@ public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         var other = Path.Combine(Path.GetDirectoryName(_root)!, "other");
         MakeTree(other);
         await service.Server.Http.PutAsync("/stub/feature-toggles/MetadataRecovery?enabled=true", null);
-        await BackupAsync();
-        await service.WaitForStateAsync(await service.QueueAsync(Policy(other)));
-        await using (var database = DatabaseService.Create(new AppLogger()))
+        JsonNode task;
+        try
         {
-            await database.InitializeDatabaseAsync(CancellationToken.None);
-            await database.CleanDatabaseAsync(CancellationToken.None);
-            await database.CommitTransactionAsync(CancellationToken.None);
-        }
+            await BackupAsync();
+            await service.WaitForStateAsync(await service.QueueAsync(Policy(other)));
+            await using (var database = DatabaseService.Create(new AppLogger()))
+            {
+                await database.InitializeDatabaseAsync(CancellationToken.None);
+                await database.CleanDatabaseAsync(CancellationToken.None);
+                await database.CommitTransactionAsync(CancellationToken.None);
+            }
 
-        var task = await BackupAsync(extra: "\"agentDbTimestamp\":1,");
-        await service.Server.Http.PutAsync("/stub/feature-toggles/MetadataRecovery?enabled=false", null);
+            task = await BackupAsync(extra: "\"agentDbTimestamp\":1,");
+        }
+        finally
+        {
+            await service.Server.Http.PutAsync("/stub/feature-toggles/MetadataRecovery?enabled=false", null);
+        }
 
         Assert.Equal("PartialSuccess", State(task));
         Assert.NotNull(task["states"]![0]!["agentDbTimestamp"]);
@@ -168,7 +188,6 @@ public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         {
             await service.Server.Http.PutAsync("/stub/feature-toggles/UseChangedFilesList?enabled=true", null);
             var task = await BackupAsync();
-            await service.Server.Http.PutAsync("/stub/feature-toggles/UseChangedFilesList?enabled=false", null);
 
             Assert.Equal(1, (long)task["backupProgress"]!["totalFiles"]!);
             var held = await HeldAsync();
@@ -177,6 +196,7 @@ public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         }
         finally
         {
+            await service.Server.Http.PutAsync("/stub/feature-toggles/UseChangedFilesList?enabled=false", null);
             File.Delete("/tmp/changedfiles.json");
         }
     }

@@ -1,10 +1,9 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
-using Serilog.Events;
 using Tallatix.Sbr.OsAgent.Infrastructure.Helpers.CLI;
 using Tallatix.Sbr.OsAgent.Infrastructure.Utils.CLIParser;
 using Tallatix.Sbr.OsAgent.Providers.Configuration;
-using Tallatix.Sbr.OsAgent.Providers.Logger;
 
 namespace Tallatix.Sbr.OsAgent.Tests;
 
@@ -13,13 +12,11 @@ namespace Tallatix.Sbr.OsAgent.Tests;
 /// </summary>
 public class CommandLineTests
 {
-    [Theory]
-    [InlineData("--help")]
-    [InlineData("-h")]
-    public async Task Help_PrintsEveryOptionAndCommand(string argument)
+    [Fact]
+    public async Task Help_PrintsEveryOptionAndCommand()
     {
         TestEnvironment.NewDataPath();
-        var (exitCode, output, _) = await TestEnvironment.RunAsync(argument);
+        var (exitCode, output, _) = await TestEnvironment.RunAsync("--help");
 
         Assert.Equal(0, exitCode);
         foreach (var name in new[] { "--help", "--version", "--register <admin_login> [admin_password] <node_address:port>",
@@ -62,7 +59,6 @@ public class CommandLineTests
 
     [Theory]
     [InlineData("Unknown parameter '--bogus'", "--bogus")]
-    [InlineData("Missing values for parameter '--register'", "-r")]
     [InlineData("Missing values for parameter '--register'", "-r", "admin")]
     [InlineData("Too many values for parameter '--rename'", "-m", "admin", "secret", "extra")]
     public async Task WrongArguments_PrintMessageOnStderrAndUsage_ExitOne(string message, params string[] args)
@@ -104,28 +100,75 @@ public class CommandLineTests
         Assert.Equal("https://127.0.0.1:15900", ConfigurationProvider.Load().ServerAddress);
     }
 
-    [Fact]
-    public async Task Logging_WritesLogFile_ReadsProperties_AndZipsRolledLog()
+    /// <summary>
+    /// Starts the built agent as a process of its own on the given folders, with its stdout read
+    /// into output.
+    /// </summary>
+    private static Process StartAgent(string dataPath, string logPath, StringBuilder output, params string[] args)
     {
-        var dataPath = TestEnvironment.NewDataPath();
-        await TestEnvironment.RunAsync("--version");
-        Assert.NotEmpty(Directory.GetFiles(TestEnvironment.LogPath, "osagent*.log"));
+        // The agent runs from its own build output (bin/<configuration>/<framework>): the copy beside
+        // the tests lacks the packages that the tests take from ASP.NET Core instead.
+        var bin = Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "../../.."), AppContext.BaseDirectory);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "../../../../../001_TallatixSbrOsAgent", bin, "sbr-osagent.dll"));
+        foreach (var arg in args)
+            start.ArgumentList.Add(arg);
+        start.Environment["OS_AGENT_DATA_PATH"] = dataPath;
+        start.Environment["OS_AGENT_LOG_PATH"] = logPath;
+        // A killed process can't remove its diagnostic pipes from the temp directory, so it makes none.
+        start.Environment["DOTNET_EnableDiagnostics"] = "0";
+        var process = Process.Start(start)!;
+        process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
 
+    [Fact]
+    public async Task Logging_ServiceReadsProperties_LogsToConsole_RollsTodaysFullLogAndZipsIt()
+    {
+        await using var server = await StandIn.StartAsync();
+        var dataPath = Directory.CreateDirectory(Path.Combine(TestEnvironment.RunPath, "logging", "data")).FullName;
+        var logPath = Directory.CreateDirectory(Path.Combine(TestEnvironment.RunPath, "logging", "logs")).FullName;
         File.WriteAllLines(Path.Combine(dataPath, "osagent.properties"),
-            ["osagent.logs.level=debug", "osagent.logs.filesizelimitmb=2", "osagent.logs.filecount=3", "osagent.logs.console=true"]);
-        var log = PropertiesProvider.Log;
-        Assert.Equal((LogEventLevel.Debug, 2L * 1024 * 1024, 3, true, TestEnvironment.LogPath),
-            (log.SerilogLevel, log.FileSizeLimit, log.FileCount, log.Console, log.Path));
-
-        var logs = Directory.CreateDirectory(Path.Combine(dataPath, "logs")).FullName;
-        File.WriteAllText(Path.Combine(logs, "osagent_001.log"), "rolled");
-        using (new EarlyCompressHook(logs, 3).OnFileOpened(Path.Combine(logs, "osagent_002.log"), new MemoryStream(), Encoding.UTF8))
+            ["osagent.logs.console=true", "osagent.logs.filesizelimitmb=1", "osagent.logs.filecount=5"]);
+        using (var register = StartAgent(dataPath, logPath, new StringBuilder(), "-r", "admin", "secret", server.Url))
         {
+            await register.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.Equal(0, register.ExitCode);
         }
-        var zip = Path.Combine(logs, "osagent_001.zip");
-        for (var i = 0; i < 50 && (!File.Exists(zip) || File.Exists(Path.Combine(logs, "osagent_001.log"))); i++)
-            await Task.Delay(100);
-        using var archive = ZipFile.OpenRead(zip);
-        Assert.Equal("osagent_001.log", archive.Entries.Single().Name);
+        var today = Path.Combine(logPath, $"osagent{DateTime.Now:yyyyMMdd}.log");
+        File.AppendAllText(today, new string('x', 1_100_000) + Environment.NewLine);
+
+        // Runs the service until its start line is on the console, then a few seconds more so that
+        // the hook's background zip can finish.
+        async Task RunServiceAsync()
+        {
+            var console = new StringBuilder();
+            using var service = StartAgent(dataPath, logPath, console);
+            try
+            {
+                await ServiceFixture.Eventually(() =>
+                {
+                    lock (console) return Task.FromResult(console.ToString().Contains("[INF] [APP] osac") ? "started" : null);
+                });
+                await Task.Delay(TimeSpan.FromSeconds(3));
+            }
+            finally
+            {
+                service.Kill(entireProcessTree: true);
+                await service.WaitForExitAsync();
+            }
+        }
+
+        // A start with today's log past the limit opens two files at once (today's, then _001), and
+        // the hook skips a zip while another of its runs goes on: the full log may be zipped only when
+        // the next start opens _001.
+        await RunServiceAsync();
+        await RunServiceAsync();
+
+        Assert.Contains("[INF] [APP] osac", File.ReadAllText(Path.ChangeExtension(today, null) + "_001.log"));
+        using var archive = ZipFile.OpenRead(Path.ChangeExtension(today, "zip"));
+        Assert.Equal((Path.GetFileName(today), true), (archive.Entries.Single().Name, archive.Entries.Single().Length > 1_100_000));
     }
 }

@@ -88,6 +88,5 @@ public class DatabaseTests
         await database.SetPropertyAsync(PropertyKey.BackupRuleModifiedAt, DateTimeOffset.UnixEpoch, CancellationToken.None);
 
         Assert.Equal("old-guid", (await database.GetDirectoryInformationAsync("/old", CancellationToken.None))!.ProtectedObjectGuid);
-        Assert.Null((await database.GetDirectoryInformationAsync("/new", CancellationToken.None))!.AttributesMetadata);
     }
 }

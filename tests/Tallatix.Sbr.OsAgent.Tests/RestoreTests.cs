@@ -8,9 +8,15 @@ namespace Tallatix.Sbr.OsAgent.Tests;
 /// <summary>
 /// Restore tasks on Linux as the service runs them, after a backup of a folder of the test's own.
 /// </summary>
-public class RestoreTests(ServiceFixture service) : IClassFixture<ServiceFixture>
+public class RestoreTests(ServiceFixture service) : IClassFixture<ServiceFixture>, IDisposable
 {
-    private readonly string _base = Path.Combine(Path.GetTempPath(), "sbr-osagent-tests", "rs-" + Guid.NewGuid().ToString("N")[..8]);
+    private readonly string _base = Path.Combine(TestEnvironment.RunPath, "rs-" + Guid.NewGuid().ToString("N")[..8]);
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_base))
+            Directory.Delete(_base, recursive: true);
+    }
 
     private string Source => Path.Combine(_base, "data");
 

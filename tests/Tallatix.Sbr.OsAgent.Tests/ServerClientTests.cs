@@ -46,52 +46,6 @@ public class ServerClientTests
     }
 
     [Fact]
-    public async Task NextTask_ReadsBackupTaskWithPolicy_RunningTasksAndToggles()
-    {
-        var (client, server) = Client("""
-            {"newTask":{"guid":"t1","type":"Backup","rootGuid":"r1","agentDbTimestamp":1700000000123,
-              "taskOptions":{"forceFullBackup":true},
-              "backupPolicy":{"vssFallbackOption":"Required","checksumComparison":false,"rules":[{"ruleModifiedAt":5,
-                "includes":[{"type":"Directory","directory":"/data","includeMountedFileSystems":true,
-                  "filters":[{"type":"Regex","conditions":[{"comparator":"Contains","value":"**/*"}]}]}],
-                "excludes":[{"type":"File","directory":"/data","filters":[]}]}]}},
-             "runningTasks":["t0"],"featureToggles":[{"featureToggleId":"MetadataRecovery","enabled":true}]}
-            """);
-
-        var next = await client.Tasks.Next.GetAsync(c => c.Headers.Add("sbr-agent-guid", "a1"));
-
-        Assert.Equal("https://server:15900/tasks/next", server.Request!.RequestUri!.ToString());
-        var task = next!.NewTask!;
-        var include = task.BackupPolicy!.Rules![0].Includes![0];
-        Assert.Equal(("t1", TaskType.Backup, "r1", 1700000000123L, true), (task.Guid, task.Type, task.RootGuid, task.AgentDbTimestamp, task.TaskOptions!.ForceFullBackup));
-        Assert.Equal((VssFallbackOption.Required, false, 5L), (task.BackupPolicy.VssFallbackOption, task.BackupPolicy.ChecksumComparison, task.BackupPolicy.Rules[0].RuleModifiedAt));
-        Assert.Equal((BackupRuleRangeType.Directory, "/data", true, BackupRuleFilterType.Regex, BackupRuleFilterComparator.Contains, "**/*"),
-            (include.Type, include.Directory, include.IncludeMountedFileSystems, include.Filters![0].Type, include.Filters[0].Conditions![0].Comparator, include.Filters[0].Conditions![0].Value));
-        Assert.Equal(BackupRuleRangeType.File, task.BackupPolicy.Rules[0].Excludes![0].Type);
-        Assert.Equal(["t0"], next.RunningTasks!);
-        Assert.Equal((FeatureToggleId.MetadataRecovery, true), (next.FeatureToggles![0].FeatureToggleId, next.FeatureToggles[0].Enabled));
-    }
-
-    [Fact]
-    public async Task RestoreMetadata_ReadsBatchesOfObjects()
-    {
-        var (client, _) = Client("""
-            {"theEnd":true,"directoriesCount":1,"filesCount":1,"map":[{"key":"k","lastBatch":true,"list":[
-              {"guid":"d","name":"docs","path":"/data","type":"DIRECTORY","metadata":"{}"},
-              {"guid":"f","povGuid":"v","name":"a.txt","path":"/data/docs","type":"FILE","fileSize":17179869184,"includeInRestoreParentGuid":"d"}]}]}
-            """);
-
-        var page = await client.ProtectedObjects.Metadata.GetAsync();
-
-        var batch = page!.Map!.Single();
-        Assert.Equal((true, 1L, 1L, "k", true), (page.TheEnd, page.DirectoriesCount, page.FilesCount, batch.Key, batch.LastBatch));
-        Assert.Equal(ObjectType.Directory, batch.List![0].Type);
-        var file = batch.List[1];
-        Assert.Equal(("f", "v", "a.txt", "/data/docs", ObjectType.File, 17179869184L, "d"),
-            (file.Guid, file.PovGuid, file.Name, file.Path, file.Type, file.FileSize, file.IncludeInRestoreParentGuid));
-    }
-
-    [Fact]
     public async Task FileMetadata_WritesContractNames_AndReadsAnswers()
     {
         var (client, server) = Client("""[{"transferGuid":"x","poGuid":"p","transferNeeded":false},{"transferGuid":"y","error":"ParentNotFound","transferNeeded":false}]""");

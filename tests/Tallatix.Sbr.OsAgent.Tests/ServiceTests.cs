@@ -30,12 +30,18 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
     {
         await service.Server.Http.PutAsync("/stub/feature-toggles/BackupTimestamp?enabled=true", null);
         var states = new List<JsonNode>();
-        foreach (var ghost in new[] { Guid.NewGuid().ToString(), Guid.NewGuid().ToString() })
+        try
         {
-            await service.Server.Http.PostAsync($"/stub/agents/{service.AgentGuid}/running-tasks/{ghost}", null);
-            states.Add((await service.WaitForStateAsync(ghost))["states"]![0]!);
+            foreach (var ghost in new[] { Guid.NewGuid().ToString(), Guid.NewGuid().ToString() })
+            {
+                await service.Server.Http.PostAsync($"/stub/agents/{service.AgentGuid}/running-tasks/{ghost}", null);
+                states.Add((await service.WaitForStateAsync(ghost))["states"]![0]!);
+            }
         }
-        await service.Server.Http.PutAsync("/stub/feature-toggles/BackupTimestamp?enabled=false", null);
+        finally
+        {
+            await service.Server.Http.PutAsync("/stub/feature-toggles/BackupTimestamp?enabled=false", null);
+        }
 
         Assert.All(states, state => Assert.Equal("TaskFailed", (string?)state["type"]));
         Assert.NotNull(states[0]["agentDbTimestamp"]);
@@ -62,7 +68,8 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
         using var running = new AppSingleInstanceHelper();
         Assert.False(running.IsRunning());
 
-        var (exitCode, _, error) = await TestEnvironment.RunAsync();
+        // A broken guard would run the service until stopped, so the wait is bounded.
+        var (exitCode, _, error) = await TestEnvironment.RunAsync().WaitAsync(TimeSpan.FromSeconds(60));
 
         Assert.Equal((2, "Service 'sbr-osagent' is already running"), (exitCode, error.Trim()));
     }
@@ -72,16 +79,24 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
     {
         await using var server = await StandIn.StartAsync();
         TestEnvironment.NewDataPath();
-        await TestEnvironment.RunAsync("-r", "admin", "secret", server.Url);
-        using var host = Program.CreateHost([]);
-        await host.StartAsync();
-        var stopped = new TaskCompletionSource();
-        host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() => stopped.TrySetResult());
+        try
+        {
+            await TestEnvironment.RunAsync("-r", "admin", "secret", server.Url);
+            using var host = Program.CreateHost([]);
+            await host.StartAsync();
+            var stopped = new TaskCompletionSource();
+            host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() => stopped.TrySetResult());
 
-        var agent = (string)(await server.GetAsync("/stub/agents"))[0]!["guid"]!;
-        await server.Http.DeleteAsync($"/stub/agents/{agent}");
+            // Deleted once the service holds its token, so that /tasks/next, not the login, refuses it.
+            var agent = await ServiceFixture.Eventually(async () =>
+                (await server.GetAsync("/stub/agents"))[0] is { } a && (int)a["heartbeats"]! > 0 ? (string?)a["guid"] : null);
+            await server.Http.DeleteAsync($"/stub/agents/{agent}");
 
-        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        Environment.SetEnvironmentVariable("OS_AGENT_DATA_PATH", service.DataPath);
+            await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OS_AGENT_DATA_PATH", service.DataPath);
+        }
     }
 }

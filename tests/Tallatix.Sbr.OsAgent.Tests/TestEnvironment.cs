@@ -10,7 +10,14 @@ namespace Tallatix.Sbr.OsAgent.Tests;
 
 internal static class TestEnvironment
 {
-    public static readonly string LogPath = Path.Combine(Path.GetTempPath(), "sbr-osagent-tests", "logs");
+    /// <summary>
+    /// This run's folder in the temp directory: every folder a test makes goes below it, and it is
+    /// removed when the run ends. The test platform gives that removal only a moment, so tests
+    /// remove their large files themselves.
+    /// </summary>
+    public static readonly string RunPath = Path.Combine(Path.GetTempPath(), "sbr-osagent-tests-" + Guid.NewGuid().ToString("N"));
+
+    public static readonly string LogPath = Path.Combine(RunPath, "logs");
 
     /// <summary>
     /// The logger is built once per process, so its folder is set before any test runs.
@@ -20,6 +27,7 @@ internal static class TestEnvironment
     {
         Environment.SetEnvironmentVariable("OS_AGENT_LOG_PATH", LogPath);
         NewDataPath();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(RunPath, recursive: true);
     }
 
     /// <summary>
@@ -27,7 +35,7 @@ internal static class TestEnvironment
     /// </summary>
     public static string NewDataPath()
     {
-        var path = Path.Combine(Path.GetTempPath(), "sbr-osagent-tests", Guid.NewGuid().ToString("N"));
+        var path = Path.Combine(RunPath, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
         Environment.SetEnvironmentVariable("OS_AGENT_DATA_PATH", path);
         return path;
@@ -62,13 +70,15 @@ internal static class TestEnvironment
 public sealed class StandIn : IAsyncDisposable
 {
     private readonly WebApplication _app;
+    private readonly string _dataPath;
 
     public string Url { get; }
     public HttpClient Http { get; }
 
-    private StandIn(WebApplication app, string url)
+    private StandIn(WebApplication app, string url, string dataPath)
     {
         _app = app;
+        _dataPath = dataPath;
         Url = url;
         Http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
             { BaseAddress = new Uri(url) };
@@ -76,11 +86,11 @@ public sealed class StandIn : IAsyncDisposable
 
     public static async Task<StandIn> StartAsync()
     {
-        var dataPath = Path.Combine(Path.GetTempPath(), "sbr-osagent-tests", "server-" + Guid.NewGuid().ToString("N"));
+        var dataPath = Path.Combine(TestEnvironment.RunPath, "server-" + Guid.NewGuid().ToString("N"));
         var app = OsServerApp.Build(["--urls", "https://127.0.0.1:0", "--AdminLogin", "admin", "--AdminPassword", "secret",
             "--DataPath", dataPath, "--Logging:LogLevel:Default", "Warning"]);
         await app.StartAsync();
-        return new StandIn(app, app.Urls.First());
+        return new StandIn(app, app.Urls.First(), dataPath);
     }
 
     public async Task<System.Text.Json.Nodes.JsonNode> GetAsync(string path) =>
@@ -91,5 +101,6 @@ public sealed class StandIn : IAsyncDisposable
         Http.Dispose();
         await _app.StopAsync();
         await _app.DisposeAsync();
+        Directory.Delete(_dataPath, recursive: true);
     }
 }
