@@ -127,20 +127,73 @@ public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         Assert.Equal(["a.txt", "empty.txt", "link", "skip.log", "sub/deep/d.txt"], await CatalogFilesAsync());
     }
 
+    /// <summary>
+    /// Two sibling folders gone from the server under a parent it still holds.
+    /// </summary>
     [Fact]
-    public async Task MissingParent_FolderTheServerNoLongerHolds_IsCreatedAgain()
+    public async Task MissingParent_FoldersTheServerNoLongerHolds_AreCreatedAgain()
     {
         MakeTree(_root);
+        Directory.CreateDirectory(Path.Combine(_root, "sub", "other"));
+        File.WriteAllText(Path.Combine(_root, "sub", "other", "o.txt"), "other");
         await BackupAsync();
-        await service.Server.Http.DeleteAsync($"/stub/objects/{(await HeldAsync())["sub"]["guid"]}");
+        foreach (var folder in new[] { "sub/deep", "sub/other" })
+            await service.Server.Http.DeleteAsync($"/stub/objects/{(await HeldAsync())[folder]["guid"]}");
         File.AppendAllText(Path.Combine(_root, "sub", "deep", "d.txt"), " again");
+        File.AppendAllText(Path.Combine(_root, "sub", "other", "o.txt"), " again");
 
         var task = await BackupAsync();
 
         Assert.Equal("PartialSuccess", State(task));
         var held = await HeldAsync();
-        Assert.Contains("sub/deep", held.Keys);
         Assert.Equal("deep again", await service.Server.Http.GetStringAsync($"/stub/objects/{held["sub/deep/d.txt"]["guid"]}/content"));
+        Assert.Equal("other again", await service.Server.Http.GetStringAsync($"/stub/objects/{held["sub/other/o.txt"]["guid"]}/content"));
+    }
+
+    /// <summary>
+    /// Two includes, one path a prefix of the other ("data" and "data2"), and a folder gone from
+    /// the server below the longer one.
+    /// </summary>
+    [Fact]
+    public async Task MissingParent_BelowOneOfTwoIncludesWithACommonPrefix_IsCreatedAgain()
+    {
+        var second = _root + "2";
+        MakeTree(_root);
+        MakeTree(second);
+        var policy = Policy(_root).Replace("\"includes\":[", $"\"includes\":[{{\"type\":\"Directory\",\"directory\":\"{second}\",\"includeMountedFileSystems\":true,\"filters\":[{{\"type\":\"Regex\",\"conditions\":[{{\"comparator\":\"Contains\",\"value\":\"**/*\"}}]}}]}},");
+        await service.WaitForStateAsync(await service.QueueAsync(policy));
+        var objects = (await service.Server.GetAsync($"/stub/agents/{service.AgentGuid}/objects")).AsArray();
+        await service.Server.Http.DeleteAsync($"/stub/objects/{objects.Single(o => (string?)o!["path"] == second + "/sub")!["guid"]}");
+        File.AppendAllText(Path.Combine(second, "sub", "deep", "d.txt"), " again");
+
+        var task = await service.WaitForStateAsync(await service.QueueAsync(policy));
+
+        Assert.Equal("PartialSuccess", State(task));
+        objects = (await service.Server.GetAsync($"/stub/agents/{service.AgentGuid}/objects")).AsArray();
+        var d = objects.Single(o => (string?)o!["path"] == second + "/sub/deep/d.txt" && (bool)o["complete"]!)!;
+        Assert.Equal("deep again", await service.Server.Http.GetStringAsync($"/stub/objects/{d["guid"]}/content"));
+    }
+
+    /// <summary>
+    /// A folder at the top of the filesystem whose name only begins like a root the scan skips.
+    /// </summary>
+    [Fact]
+    public async Task TopLevelFolderNamedLikeASkippedRoot_IsBackedUp()
+    {
+        var root = "/sys-" + Guid.NewGuid().ToString("N")[..8];
+        try
+        {
+            MakeTree(root);
+
+            await service.WaitForStateAsync(await service.QueueAsync(Policy(root)));
+
+            var held = (await service.Server.GetAsync($"/stub/agents/{service.AgentGuid}/objects")).AsArray().Select(o => (string?)o!["path"]);
+            Assert.Contains(root + "/sub/deep/d.txt", held);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
     }
 
     [Fact]
@@ -183,7 +236,7 @@ public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         await BackupAsync();
         File.AppendAllText(Path.Combine(_root, "a.txt"), " listed");
         File.AppendAllText(Path.Combine(_root, "sub", "deep", "d.txt"), " not listed");
-        File.WriteAllText("/tmp/changedfiles.json", """[{"path":"a.txt","operationType":"MODIFY"}]""");
+        File.WriteAllText(Path.Combine(service.DataPath, "changedfiles.json"), """[{"path":"a.txt","operationType":"MODIFY"}]""");
         try
         {
             await service.Server.Http.PutAsync("/stub/feature-toggles/UseChangedFilesList?enabled=true", null);
@@ -197,7 +250,7 @@ public class BackupTests(ServiceFixture service) : IClassFixture<ServiceFixture>
         finally
         {
             await service.Server.Http.PutAsync("/stub/feature-toggles/UseChangedFilesList?enabled=false", null);
-            File.Delete("/tmp/changedfiles.json");
+            File.Delete(Path.Combine(service.DataPath, "changedfiles.json"));
         }
     }
 

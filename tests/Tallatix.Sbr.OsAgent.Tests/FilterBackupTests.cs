@@ -1,15 +1,19 @@
 using Tallatix.Sbr.OsAgent.Contexts.TaskProcessing;
 using Tallatix.Sbr.OsAgent.Models;
 using Tallatix.Sbr.OsAgent.Providers.FilesystemProvider;
+using Tallatix.Sbr.OsAgent.Infrastructure.Utils.FilesystemPatternMatcher;
 using Tallatix.Sbr.OsAgent.Providers.FilesystemProvider.Models;
+using Tallatix.Sbr.OsAgent.Providers.FilesystemProvider.Models.FilesystemAttributes;
 using Tallatix.Sbr.OsAgent.Providers.Logger;
 using Tallatix.Sbr.OsAgent.Services;
 using Tallatix.Sbr.OsAgent.Services.BackupService;
+using Tallatix.Sbr.OsServer.Models;
 
 namespace Tallatix.Sbr.OsAgent.Tests;
 
 /// <summary>
-/// FilterBackup's decision for a file, as the task scope builds it, against the local catalog.
+/// FilterBackup's decision for a file, as the task scope builds it, against the local catalog, and
+/// the rules it rests on: attribute comparison, pattern matching and the scan roots of a policy.
 /// </summary>
 public class FilterBackupTests
 {
@@ -33,7 +37,53 @@ public class FilterBackupTests
 
         File.SetUnixFileMode(file, UnixFileMode.UserRead);
         var filtered = await filter.FilterAsync([new(root, "**/*")], [], new FileSystemInfoFascade(new FileInfo(file), null), CancellationToken.None);
+        // A catalog entry holding another platform's attributes is a change too, not an error.
+        var now = DateTimeOffset.UtcNow;
+        await database.ConfirmFileServerBackupAsync(file, new MacFilesystemAttributes(now, now, now, null, 644, 0, 0, false, null, true, []).GetMetadata(),
+            "guid", 1, info.LastWriteTimeUtc, BackupAction.Update, CancellationToken.None);
+        var fromMac = await filter.FilterAsync([new(root, "**/*")], [], new FileSystemInfoFascade(new FileInfo(file), null), CancellationToken.None);
 
-        Assert.Equal(BackupAction.Update, filtered.BackupAction);
+        Assert.Equal((BackupAction.Update, BackupAction.Update), (filtered.BackupAction, fromMac.BackupAction));
+    }
+
+    [Fact]
+    public void AttributeSets_ComparedWithNone_AreUnequal()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var mac = new MacFilesystemAttributes(now, now, now, null, 644, 0, 0, false, null, true, []);
+        var accessControl = new WindowsFilesystemAttributes.AccessControlObject("owner", "group", [], []);
+
+        Assert.True(mac != null);
+        Assert.False(accessControl == null);
+    }
+
+    /// <summary>
+    /// The same pattern for a directory (subfolders allowed) and then for a file.
+    /// </summary>
+    [Fact]
+    public void PatternMatcher_KeepsTheSubdirectorySwitchApart()
+    {
+        var matcher = new FilesystemPatternMatcher();
+
+        Assert.True(matcher.Match("/data/*", "/data/x/", true));
+        Assert.False(matcher.Match("/data/*", "/data/x/", false));
+    }
+
+    /// <summary>
+    /// The scan root of an include whose pattern has a long folder name before a wildcard.
+    /// </summary>
+    [Fact]
+    public void ScanRoot_OfLongNameBeforeWildcard_IsFoundAtOnce()
+    {
+        var condition = new BackupRuleFilterConditionDTO { Comparator = BackupRuleFilterComparator.Contains, Value = "**/*" };
+        var include = new BackupRuleRangeDTO
+        {
+            Type = BackupRuleRangeType.Directory, Directory = "/tmp/" + new string('a', 40) + "*", IncludeMountedFileSystems = true,
+            Filters = [new BackupRuleFilterDTO { Type = BackupRuleFilterType.Regex, Conditions = [condition] }]
+        };
+        var scan = Task.Run(() => Helpers.GetDirectoriesToScan(new NextTaskResponseBackupPolicyDTO { Rules = [new BackupRuleDTO { Includes = [include] }] }));
+
+        Assert.True(scan.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal("/tmp", scan.Result.Single().Directory);
     }
 }

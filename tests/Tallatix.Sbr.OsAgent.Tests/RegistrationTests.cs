@@ -29,6 +29,28 @@ public class RegistrationTests : IAsyncLifetime
         Assert.Equal(configuration.AgentGuid, (await TestEnvironment.RunAsync("--guid")).Out.Trim());
     }
 
+    /// <summary>
+    /// A process whose name holds an X, such as a virtual framebuffer, is no display server.
+    /// </summary>
+    [Fact]
+    public async Task Register_WhileAProcessNamedWithAnXRuns_ReportsServer()
+    {
+        TestEnvironment.NewDataPath();
+        var program = Path.Combine(TestEnvironment.RunPath, "Xvfb");
+        File.Copy("/bin/sleep", program, overwrite: true);
+        using var process = System.Diagnostics.Process.Start(program, "60");
+        try
+        {
+            await TestEnvironment.RunAsync("-r", "admin", "secret", _server.Url, "-n", "box1");
+        }
+        finally
+        {
+            process.Kill();
+        }
+
+        Assert.Equal("Server", (string?)(await _server.GetAsync("/stub/agents"))[0]!["osVariant"]);
+    }
+
     [Fact]
     public async Task Register_WithWrongPassword_ExitsFour_AndLeavesNoConfiguration_AndBadAddressExitsFive()
     {

@@ -54,7 +54,9 @@ internal class MacPlatformInvoke
 
     internal static StatResult Stat(string path)
     {
-        var architecture = RuntimeInformation.OSArchitecture;
+        // The process's architecture picks the entry point: an x64 build translated on an Arm64
+        // Mac still needs the x64 stat$INODE64.
+        var architecture = RuntimeInformation.ProcessArchitecture;
         if (architecture == Architecture.X64)
         {
             var returnCode = StatInode64Local(path, out var result);
@@ -182,7 +184,13 @@ internal class MacPlatformInvoke
         // A null buffer with size 0 asks only for the value length. The second call then fills a
         // buffer of exactly that size.
         var returnCode = GetxattrLocal(filename, name, null, 0, 0, (int) options);
-        if (returnCode <= 0) //Some error occurred
+        // 0 is the length of an empty value, which the second call could not fill.
+        if (returnCode == 0)
+        {
+            return names;
+        }
+
+        if (returnCode < 0) //Some error occurred
         {
             
             var errorNumber = Marshal.GetLastPInvokeError();

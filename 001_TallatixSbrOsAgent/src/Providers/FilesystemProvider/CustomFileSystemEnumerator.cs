@@ -179,8 +179,10 @@ internal class CustomFileSystemEnumerator : IEnumerable<FileSystemInfo>
                 if (isSymlink)
                 {
                     // Symlinked directories are still going to be returned, but not recursed into, since that could cause infinite loops.
-                    // Return them here instead of putting them in the queue.
-                    yield return directoryInfo;
+                    // Return them here instead of putting them in the queue, if the path filter and
+                    // the mount check let them through.
+                    if (ShouldRecurseIntoEntry(directoryInfo))
+                        yield return directoryInfo;
                     continue;
                 }
 

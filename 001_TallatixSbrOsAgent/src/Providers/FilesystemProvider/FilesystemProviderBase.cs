@@ -104,7 +104,9 @@ internal abstract class FilesystemProviderBase : IFilesystemProvider
     /// </summary>
     public DateTime GetLastWriteTimeUtc(FileSystemInfoFascade fileInfo)
     {
-        // Takes the path from TrueFullName, the same name that GetFileStream opens.
-        return File.GetLastWriteTimeUtc(fileInfo.TrueFullName);
+        // Takes the path from TrueFullName, the same name that GetFileStream opens. A missing file
+        // would read as 1601-01-01, so it throws instead.
+        var file = new FileInfo(fileInfo.TrueFullName!);
+        return file.Exists ? file.LastWriteTimeUtc : throw new FileNotFoundException($"File '{file.FullName}' not found", file.FullName);
     }
 }

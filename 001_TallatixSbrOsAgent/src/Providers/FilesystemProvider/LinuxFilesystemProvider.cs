@@ -189,9 +189,10 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
                 // owner and attributes are left alone.
                 int defaultUmask = UnixShared.AccessPermissionFromModeFlag(LinuxPlatformInvoke.GetUmask());
                 int defaultPermission = protectedObject.Type == ObjectType.FILE ? 666 : 777;
-                // Permissions are three-digit numbers read like octal. With a umask of 022, files
-                // get 666 - 22 = 644 and directories 777 - 22 = 755.
-                ushort mode = UnixShared.ToModeFlags(defaultPermission - defaultUmask);
+                // Permissions are three-digit numbers read like octal, so the umask's bits are
+                // cleared from the mode: with a umask of 022, files get 644 and directories 755;
+                // with 027, 640 and 750.
+                ushort mode = (ushort)(UnixShared.ToModeFlags(defaultPermission) & ~UnixShared.ToModeFlags(defaultUmask));
                 LinuxPlatformInvoke.Chmod(fullPath, mode);
             }
         }
@@ -219,15 +220,16 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
         public override bool IsLocalFilesystem(string path)
         {
             // Note: remoteFilesystems will be NULL only if we don't use RestoreTask (we use BackupTask for example) - in this case, we don't need to check the remote filesystem because Backup can't be called with flag "--no-recursion"
-            return _remoteFilesystems == null || !_remoteFilesystems.Any(path.StartsWith);
+            return _remoteFilesystems == null || !_remoteFilesystems.Any(target => path == target || path.StartsWith(target.TrimEnd('/') + "/"));
         }
 
         protected override bool IsPathShouldBeScanned(string path)
         {
-            // This is a plain prefix match, so everything under these roots is skipped.
+            // Each root and everything under it is skipped, but not a sibling that only starts
+            // with the same letters, such as "/devices" for "/dev".
             foreach (string s in _notScannedPaths)
             {
-                if (path.StartsWith(s))
+                if (path == s || path.StartsWith(s + "/"))
                 {
                     return false;
                 }
@@ -324,8 +326,9 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             catch (Exception ex)
             {
               _taskContext.Logger.Debug(nameof(LinuxFilesystemProvider), nameof(SetIoctlFlags), ex, "Can't set all flags for '{Path}'", filename);
-              // try to set flags independently
-              SetIoctlFlagsIndividually(descriptor, flags, filename);
+              // try to set flags independently, unless the file could not even be opened
+              if (descriptor != 0)
+                  SetIoctlFlagsIndividually(descriptor, flags, filename);
             }
             finally
             {

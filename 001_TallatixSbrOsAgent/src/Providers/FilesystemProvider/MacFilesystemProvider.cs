@@ -144,9 +144,10 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             {
                 int defaultUmask = UnixShared.AccessPermissionFromModeFlag(MacPlatformInvoke.GetUmask());
                 int defaultPermission = protectedObject.Type == ObjectType.FILE ? 666 : 777;
-                // With a umask of 022, files get 644 and directories 755. Owner and extended
-                // attributes are left alone.
-                ushort mode = UnixShared.ToModeFlags(defaultPermission - defaultUmask);
+                // The umask's bits are cleared from the mode: with a umask of 022, files get 644
+                // and directories 755; with 027, 640 and 750. Owner and extended attributes are
+                // left alone.
+                ushort mode = (ushort)(UnixShared.ToModeFlags(defaultPermission) & ~UnixShared.ToModeFlags(defaultUmask));
                 MacPlatformInvoke.Chmod(fullPath, mode);
             }
         }
@@ -180,10 +181,11 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
 
         protected override bool IsPathShouldBeScanned(string path)
         {
-            // This is a plain prefix match, so everything under these roots is skipped.
+            // Each root and everything under it is skipped, but not a sibling that only starts
+            // with the same letters, such as "/devices" for "/dev".
             foreach (string s in _notScannedPaths)
             {
-                if (path.StartsWith(s))
+                if (path == s || path.StartsWith(s + "/"))
                 {
                     return false;
                 }

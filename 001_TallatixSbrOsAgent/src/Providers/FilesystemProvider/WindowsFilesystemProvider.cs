@@ -100,7 +100,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
                         continue;
                     }
 
-                    if (vssDrives.Contains(drive))
+                    if (vssDrives.Contains(drive, StringComparer.InvariantCultureIgnoreCase))
                     {
                         continue;
                     }
@@ -286,7 +286,9 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
 
                 foreach (var rule in accessRules)
                 {
-                    if (!Enum.IsDefined(typeof(FileSystemRights), rule.FileSystemRights)) continue;
+                    // Combined rights are removed too; only those with the top bit set are skipped,
+                    // as when reading and adding.
+                    if (rule.FileSystemRights < 0) continue;
                     currentAccessControl.RemoveAccessRule(rule);
                 }
 
@@ -335,7 +337,8 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
         private AccessControlObject GetDirectoryAccessControl(DirectoryInfo directoryInfo)
         {
             if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-            var ds = directoryInfo.GetAccessControl();
+            // All sections, so that the audit rules are read too.
+            var ds = directoryInfo.GetAccessControl(AccessControlSections.All);
             var user = ds.GetOwner(typeof(SecurityIdentifier));
             var group = ds.GetGroup(typeof(SecurityIdentifier));
             var accessRules = ds.GetAccessRules(true, true, typeof(SecurityIdentifier));
@@ -359,7 +362,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
         private AccessControlObject GetFileAccessControl(FileInfo fileInfo)
         {
             if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-            var fs = fileInfo.GetAccessControl();
+            var fs = fileInfo.GetAccessControl(AccessControlSections.All);
             var user = fs.GetOwner(typeof(SecurityIdentifier));
             var group = fs.GetGroup(typeof(SecurityIdentifier));
             var accessRules = fs.GetAccessRules(true, true, typeof(SecurityIdentifier));

@@ -60,10 +60,11 @@ internal class LinuxOperatingSystemProvider : IOperatingSystemProvider
                 if (string.IsNullOrEmpty(cmdline))
                     continue;
 
-                if (processNames.Any(w => cmdline.Contains(w)))
+                // Whole names only: "X" must not match "Xvfb" or any other name holding an X.
+                if (processNames.Contains(cmdline.Trim()))
                     return true;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _taskContext.Logger.Warning(nameof(LinuxOperatingSystemProvider), nameof(IsProcessRunningByProc), ex, "Can't read process info '" + dir + "'");
             }

@@ -37,8 +37,10 @@ internal class WindowsOperatingSystemProvider : IOperatingSystemProvider
         using var wmi = new ManagementObjectSearcher(WmiQueryOperatingSystem);
         // If the query returns several objects, the last ProductType read wins; if it returns
         // none, the value stays null and the method throws.
-        foreach (var o in wmi.Get())
-            operatingSystemProductType = (ProductType?)(uint?)o.GetPropertyValue(WmiProductTypeProperty);
+        using var objects = wmi.Get();
+        foreach (var o in objects)
+            using (o)
+                operatingSystemProductType = (ProductType?)(uint?)o.GetPropertyValue(WmiProductTypeProperty);
 
         return operatingSystemProductType ??
                throw new InvalidOperationException("Can't determine operating system type");

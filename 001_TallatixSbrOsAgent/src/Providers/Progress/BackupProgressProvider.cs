@@ -3,6 +3,7 @@ using Tallatix.Sbr.OsAgent.Providers.Configuration;
 using Tallatix.Sbr.OsAgent.Providers.Progress.Models;
 using Tallatix.Sbr.OsAgent.Services.RestClientService.Exceptions;
 using Tallatix.Sbr.OsAgent.Services.Server;
+using Tallatix.Sbr.OsServer.Models;
 
 namespace Tallatix.Sbr.OsAgent.Providers.Progress;
 
@@ -23,12 +24,14 @@ internal class BackupProgressProvider : ProgressProviderBase, IBackupProgressPro
 
     protected override async Task SendProgressInternalAsync(CancellationToken cancellationToken)
     {
-        var progressRequest = _currentProgress.ToProgressRequest();
-        await _serverService.SendBackupProgressAsync(progressRequest, cancellationToken);
-        // Deltas are cleared only after the send returns; if it throws, they stay and go out with
-        // a later tick.
+        BackupTaskProgressRequest progressRequest;
         lock (_currentProgress)
-            _currentProgress.ClearDelta();
+            progressRequest = _currentProgress.ToProgressRequest();
+        await _serverService.SendBackupProgressAsync(progressRequest, cancellationToken);
+        // Only the sent deltas are taken off once the send returns: failures reported meanwhile
+        // stay, and if it throws, all stay and go out with a later tick.
+        lock (_currentProgress)
+            _currentProgress.ClearDelta(progressRequest);
     }
 
     protected override IProgressPercentValue GetCurrentProgress()

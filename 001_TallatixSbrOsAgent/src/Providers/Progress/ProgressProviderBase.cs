@@ -10,6 +10,7 @@ internal abstract class ProgressProviderBase : IDisposable, IProgressProvider
 {
     protected readonly ITaskProcessingContext _taskContext;
     private readonly System.Timers.Timer _timer;
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     private bool _disposed;
 
@@ -46,7 +47,17 @@ internal abstract class ProgressProviderBase : IDisposable, IProgressProvider
 
         try
         {
-            await SendProgressInternalAsync(cancellationToken);
+            // One send at a time, so a slow send and the next tick (or a task's last send) never
+            // read the same deltas.
+            await _sendLock.WaitAsync(cancellationToken);
+            try
+            {
+                await SendProgressInternalAsync(cancellationToken);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
         catch (ServerException e) when (e.ErrorResponse.ErrorCode is 3007 or 3013)
         {
@@ -75,7 +86,7 @@ internal abstract class ProgressProviderBase : IDisposable, IProgressProvider
     private void TimerElapsed(object sender, ElapsedEventArgs e)
     {
         // Elapsed runs on a pool thread and blocks until the send finishes; with auto-reset, a
-        // send slower than the interval can overlap the next tick.
+        // send slower than the interval lets the next tick wait for it (see SendProgressAsync).
         SendProgressAsync(_taskContext.CancellationTokenSource.Token).GetAwaiter().GetResult();
     }
 }

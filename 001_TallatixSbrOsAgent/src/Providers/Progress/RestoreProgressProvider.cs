@@ -2,6 +2,7 @@ using Tallatix.Sbr.OsAgent.Contexts.TaskProcessing;
 using Tallatix.Sbr.OsAgent.Providers.Configuration;
 using Tallatix.Sbr.OsAgent.Providers.Progress.Models;
 using Tallatix.Sbr.OsAgent.Services.Server;
+using Tallatix.Sbr.OsServer.Models;
 
 namespace Tallatix.Sbr.OsAgent.Providers.Progress;
 
@@ -19,11 +20,15 @@ internal class RestoreProgressProvider : ProgressProviderBase, IRestoreProgressP
 
     protected override async Task SendProgressInternalAsync(CancellationToken cancellationToken)
     {
-        // Deltas are cleared only after the send returns; a thrown send leaves them for a later
+        // The request is taken under the lock, and only what it sent is taken off once the send
+        // returns: progress reported meanwhile stays, and a thrown send leaves all for a later
         // tick.
-        await _serverService.SendRestoreProgressAsync(_currentProgress.ToProgressRequest(), cancellationToken);
+        RestoreTaskProgressRequest progressRequest;
         lock (_currentProgress)
-            _currentProgress.ClearDelta();
+            progressRequest = _currentProgress.ToProgressRequest();
+        await _serverService.SendRestoreProgressAsync(progressRequest, cancellationToken);
+        lock (_currentProgress)
+            _currentProgress.ClearDelta(progressRequest);
     }
 
     protected override IProgressPercentValue GetCurrentProgress()

@@ -94,13 +94,22 @@ internal class SystemProcessProvider : ISystemProcessProvider
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        var process = Process.Start(startInfo) ?? throw new InvalidOperationException($"Can't start process '{startInfo.FileName} {startInfo.Arguments}'");
+        using var process = Process.Start(startInfo) ?? throw new InvalidOperationException($"Can't start process '{startInfo.FileName} {startInfo.Arguments}'");
         // stdout and stderr are drained together with the wait, so the child cannot block on a
         // full pipe while we wait on the other stream or on exit.
         var outputTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var errorTask = process.StandardError.ReadToEndAsync(cancellationToken);
         var processTask = process.WaitForExitAsync(cancellationToken);
-        await Task.WhenAll(outputTask, errorTask, processTask);
+        try
+        {
+            await Task.WhenAll(outputTask, errorTask, processTask);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled wait does not end the child, so it is killed here.
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
         // A nonzero exit throws with the stderr text, and stdout is discarded.
         if (process.ExitCode != 0)
             throw new InvalidOperationException($"Process '{startInfo.FileName} {startInfo.Arguments}' failed with code: {process.ExitCode}, with output:\n{errorTask.Result}");

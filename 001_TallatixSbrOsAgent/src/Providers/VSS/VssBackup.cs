@@ -76,8 +76,18 @@ public class VssBackup : IVssBackup
     {
         var factory = VssFactoryProvider.Default.GetVssFactory();
         _backup = factory.CreateVssBackupComponents();
-        _backup.InitializeForBackup(null);
-        _backup.GatherWriterMetadata();
+        try
+        {
+            _backup.InitializeForBackup(null);
+            _backup.GatherWriterMetadata();
+        }
+        catch
+        {
+            // The constructor throws, so no Dispose will release the components.
+            _backup.Dispose();
+            _backup = null;
+            throw;
+        }
     }
     
     private void Discovery(string fullPath)

@@ -11,7 +11,7 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService
     /// </summary>
     internal static class Helpers
     {
-        private static readonly Regex ExtractDirectoryForScanRegex = new("^(?<root_or_drive_letter>/|(?<drive_letter>[a-zA-Z\\*\\?]:))?(?<any_folder_without_special_characters>/?[^/*?]*)*(?<must_ends_with_folder_or_end>/|$)", RegexOptions.Compiled);
+        private static readonly Regex ExtractDirectoryForScanRegex = new("^(?<root_or_drive_letter>/|(?<drive_letter>[a-zA-Z\\*\\?]:))?(?>(?<any_folder_without_special_characters>/?[^/*?]*))*(?<must_ends_with_folder_or_end>/|$)", RegexOptions.Compiled);
         private static readonly Regex WindowsCorrectPathRegex = new("^[a-zA-Z\\*\\?]:(\\\\[^<>:\"%|\\\\/\\r\\n]+)*\\\\?$", RegexOptions.Compiled);
         private static readonly Regex LinuxCorrectPathRegex = new("^(\\/[^\\/\\\\$\\0\\r\\n]+)+(\\/?)$", RegexOptions.Compiled);
         private static readonly Regex MacCorrectPathRegex = new("^(\\/[^\\/\\\\:$\\0\\r\\n]+)+(\\/?)$", RegexOptions.Compiled);
@@ -38,9 +38,8 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService
                     }
                     else if (f.Conditions.Any(w => w.Comparator != BackupRuleFilterComparator.Contains))
                     {
-                        // Single() assumes exactly one condition; with several conditions this
-                        // line itself throws instead of reporting the comparator.
-                        throw new NotImplementedException($"Filter rule comparator '{f.Conditions.Single().Comparator}' is not implemented yet");
+                        // The first condition with another comparator is the one reported.
+                        throw new NotImplementedException($"Filter rule comparator '{f.Conditions.First(w => w.Comparator != BackupRuleFilterComparator.Contains).Comparator}' is not implemented yet");
                     }
 
                     if (OperatingSystem.IsWindows())
@@ -95,7 +94,7 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService
                     }
                     else if (filter.Conditions.Any(w => w.Comparator != BackupRuleFilterComparator.Contains))
                     {
-                        throw new NotImplementedException($"Filter rule comparator '{filter.Conditions.Single().Comparator}' is not implemented yet");
+                        throw new NotImplementedException($"Filter rule comparator '{filter.Conditions.First(w => w.Comparator != BackupRuleFilterComparator.Contains).Comparator}' is not implemented yet");
                     }
 
                     // Validation runs on the raw server path before any conversion, so Windows

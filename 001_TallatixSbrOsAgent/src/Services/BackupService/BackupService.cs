@@ -147,8 +147,10 @@ internal class BackupService : IBackupService
             if (await _featureManager.IsEnabledAsync(FeatureToggleId.MetadataRecovery))
             {
                 var backupTimeStamp = DateTimeOffset.UtcNow;
+                // Not the task's token: after a cancel it would throw here and hide the original
+                // exception.
                 await _taskContext.Database.SetPropertyAsync(PropertyKey.BackupTimestamp, backupTimeStamp,
-                    cancellationToken);
+                    CancellationToken.None);
                 _taskContext.TimeStamp = backupTimeStamp;
             }
         }
@@ -173,18 +175,24 @@ internal class BackupService : IBackupService
         var temporaryBackupTask = BenchmarkHelper.TimeMeasureAsync(_taskContext.Logger, nameof(BackupService),
             nameof(BackupAsync), sourceDescription, async () =>
             {
-                await filesToBackup
-                    .WithAttributes(CreateNamedFailSupervisionStrategy(sourceDescription))
-                    .Via(_flows.FilterFlow(excludes, cancellationToken))
-                    .WithAttributes(CreateNamedFailSupervisionStrategy(flowName: "FilterFlow"))
-                    .Via(_flows.AddToSendChannelFlow(cancellationToken))
-                    .WithAttributes(CreateNamedFailSupervisionStrategy(flowName: "AddToSendChannelFlow"))
-                    .RunWith(Sink.Ignore<FilteredObject>(), _actor.Materializer());
-
-                // trigger the task to infer that no more files will be added to the backup (needed by the flows)
-                _flows.SetFilesystemScanned();
-                _flows.TrySetNoMoreFiles();
-                _progressProvider.SetFilesystemScanned();
+                try
+                {
+                    await filesToBackup
+                        .WithAttributes(CreateNamedFailSupervisionStrategy(sourceDescription))
+                        .Via(_flows.FilterFlow(excludes, cancellationToken))
+                        .WithAttributes(CreateNamedFailSupervisionStrategy(flowName: "FilterFlow"))
+                        .Via(_flows.AddToSendChannelFlow(cancellationToken))
+                        .WithAttributes(CreateNamedFailSupervisionStrategy(flowName: "AddToSendChannelFlow"))
+                        .RunWith(Sink.Ignore<FilteredObject>(), _actor.Materializer());
+                }
+                finally
+                {
+                    // trigger the task to infer that no more files will be added to the backup (needed by the flows),
+                    // also when the scan fails, so the sending stream ends rather than waiting forever
+                    _flows.SetFilesystemScanned();
+                    _flows.TrySetNoMoreFiles();
+                    _progressProvider.SetFilesystemScanned();
+                }
             });
 
 
@@ -215,9 +223,9 @@ internal class BackupService : IBackupService
             });
 
 
-        // Awaiting the first task to finish rethrows its failure at once. If the scan fails, the
-        // scan-complete signals below are never set, and waiting only on WhenAll could then hang
-        // on the sending pipeline. WhenAll then waits for the other task to end.
+        // Awaiting the first task to finish rethrows its failure at once. A failed scan still sets
+        // the scan-complete signals, so the sending pipeline drains and ends on its own.
+        // WhenAll then waits for the other task to end.
         await await Task.WhenAny(temporaryBackupTask, sendToServerTask);
         await Task.WhenAll(temporaryBackupTask, sendToServerTask);
     }
@@ -358,7 +366,10 @@ internal class BackupService : IBackupService
                 InterruptTaskIfNeeded(errorCode, ex);
                 _taskContext.Logger.Error(nameof(BackupService), nameof(ProcessParentDirectoriesAsync), ex);
                 results.Add(new NullObject<TransferObject, FilteredObject>(item.filteredObject, ex));
-                pathsToCreate.Clear();
+                // Only a failed directory's own entry is dropped; the directories queued for other
+                // items are still created with their group.
+                if (item.isDirectory)
+                    pathsToCreate.RemoveAll(p => p.Path == item.path);
             }
         }
 

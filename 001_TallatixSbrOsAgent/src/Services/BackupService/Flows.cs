@@ -295,7 +295,11 @@ internal class Flows
                         _taskContext.ErrorHandler.SetError(generalResponse.FileInfo.FullName,
                             ErrorCode.ServerParentNotFound);
                         ReportFailProgress(generalResponse);
-                        Interlocked.Decrement(ref _sendingFilesCount);
+                        // A directory already left the in-flight count above.
+                        if (!generalResponse.FileInfo.IsDirectory)
+                        {
+                            Interlocked.Decrement(ref _sendingFilesCount);
+                        }
                     }
 
                     TrySetNoMoreFiles();
@@ -473,12 +477,14 @@ internal class Flows
     };
 
     /// <summary>
-    /// The channel is replaced because a closed channel cannot be reopened for the next run.
+    /// The channel is replaced because a closed channel cannot be reopened for the next run, and
+    /// the in-flight count starts again at zero, whatever an interrupted run left in it.
     /// </summary>
     public void Reset()
     {
         _filesToSendChannel = new FeedbackChannel<FilteredObject>(QueueSize);
         _isFilesystemScanned = false;
+        _sendingFilesCount = 0;
     }
 
     private void ReportTotalProgress(FilteredObject filteredObject)

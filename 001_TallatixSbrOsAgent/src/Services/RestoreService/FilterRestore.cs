@@ -205,10 +205,13 @@ namespace Tallatix.Sbr.OsAgent.Services.RestoreService
             // A descendant of a mapped directory swaps the source prefix for the destination one.
             // Example: source /data/a/docs mapped to /restore/docs turns child path
             // /data/a/docs/sub into /restore/docs/sub. The parent must be filtered before its
-            // children.
+            // children. Only the leading source path is swapped, compared in the Unix form it was
+            // recorded in.
             if (_concurrentProcessedDirsCache.TryGetValue(metadata.IncludeInRestoreParentGuid ?? "", out var tuple))
             {
-                metadata.Path = metadata.Path.Replace(tuple.SourceDirPath, tuple.DestDirPath);
+                var childPath = metadata.Path.ToUnixPath();
+                if (childPath.StartsWith(tuple.SourceDirPath))
+                    metadata.Path = tuple.DestDirPath + childPath[tuple.SourceDirPath.Length..];
 
                 return Path.Combine(metadata.Path, metadata.Name).ToUnixPath();
             }

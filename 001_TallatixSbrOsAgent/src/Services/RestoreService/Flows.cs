@@ -60,7 +60,7 @@ internal class Flows
                 {
                     if (current.NullObject.Value.Type == ObjectType.Directory)
                     {
-                        return new RestoreObject(current.Guid, current.LastBatch.Value, current.NullObject.Value, null);
+                        return new RestoreObject(current.Guid, current.LastBatch.GetValueOrDefault(), current.NullObject.Value, null);
                     }
                     
                     return await _serverService.GetFileAsync(current.Guid, current.LastBatch.GetValueOrDefault(), current.NullObject.Value, cancellationToken);
@@ -102,13 +102,21 @@ internal class Flows
                     
                     foreach (var fileProtectedObject in fileProtectedObjectList)
                     {
-                        var state = processingState[fileProtectedObject.Guid];
-                        state.PendingItems--;
+                        bool finished;
+                        // The restore stage adds and counts entries on another thread, so both
+                        // sides hold the dictionary's lock.
+                        lock (processingState)
+                        {
+                            var state = processingState[fileProtectedObject.Guid];
+                            state.PendingItems--;
+                            finished = state is { PendingItems: 0, LastBatchReceived: true };
+                        }
 
-                        if (state is { PendingItems: 0, LastBatchReceived: true })
+                        if (finished)
                         {
                             await _serverService.FinishFileTransferBatchAsync([(fileProtectedObject.MetadataGuid, fileProtectedObject.PovGuid)], cancellationToken);
-                            processingState.Remove(fileProtectedObject.Guid);
+                            lock (processingState)
+                                processingState.Remove(fileProtectedObject.Guid);
                         }
                     }
 

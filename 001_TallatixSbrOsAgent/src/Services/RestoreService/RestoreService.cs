@@ -63,6 +63,9 @@ internal class RestoreService : IRestoreService
             if (attributes is { IsLink: true })
             {
                 _filesystemProvider.RestoreLink(restoreObject.ProtectedObject);
+                // A link has no content to write, but its download is still open.
+                if (restoreObject.Stream is not null)
+                    await restoreObject.Stream.DisposeAsync();
 
                 return new RestoreMetadataObject(restoreObject.Guid, restoreObject.LastBatch,
                     restoreObject.ProtectedObject);
@@ -85,17 +88,21 @@ internal class RestoreService : IRestoreService
             return;
         }
 
-        if (!processingState.TryGetValue(restoreObject.Guid, out var state))
+        // The confirmation stage reads and removes entries on another thread (see Flows).
+        lock (processingState)
         {
-            state = new ProcessingState();
-            processingState[restoreObject.Guid] = state;
-        }
+            if (!processingState.TryGetValue(restoreObject.Guid, out var state))
+            {
+                state = new ProcessingState();
+                processingState[restoreObject.Guid] = state;
+            }
 
-        state.PendingItems++;
+            state.PendingItems++;
 
-        if (restoreObject.LastBatch)
-        {
-            state.LastBatchReceived = true;
+            if (restoreObject.LastBatch)
+            {
+                state.LastBatchReceived = true;
+            }
         }
     }
 

@@ -277,8 +277,8 @@ internal class ServerService : IServerService
         if (response.Finished == null)
             throw new InvalidOperationException("Missing 'Finished'");
 
-        // Polls every 5 seconds. A cancel during the delay throws OperationCanceledException. A
-        // cancel seen at the loop check exits with an unfinished response.
+        // Polls every 5 seconds. A cancel during the delay throws OperationCanceledException, and
+        // so does a cancel seen at the loop check, so an unfinished job never counts as done.
         while (!cancellationToken.IsCancellationRequested && !response.Finished.Value)
         {
             _taskContext.Logger.Warning(nameof(ServerService), methodName,
@@ -288,8 +288,8 @@ internal class ServerService : IServerService
             response = await _restClient.AsyncJobStatusAsync(asyncJobResponse.AsyncJobGuid, cancellationToken);
         }
 
-        // A null Success counts as success. This includes the unfinished response left when
-        // cancellation stops the loop.
+        cancellationToken.ThrowIfCancellationRequested();
+        // A null Success of a finished job counts as success.
         if (!(response.Success ?? true))
             throw new InvalidOperationException($"Server async task fail with error: '{response.Error}'");
     }

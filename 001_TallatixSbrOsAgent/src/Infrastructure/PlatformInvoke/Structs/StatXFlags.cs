@@ -13,7 +13,7 @@ public enum StatXFlags : uint
     /// Mask covering both sync bits: FORCE_SYNC 0x2000 | DONT_SYNC 0x4000 = 0x6000.
     /// </summary>
     AT_STATX_SYNC_TYPE = 0x6000,
-    AT_STATX_SYNC_AS_STAT = 0x1000,
+    AT_STATX_SYNC_AS_STAT = 0x0000,
     AT_STATX_FORCE_SYNC = 0x2000,
     AT_STATX_DONT_SYNC = 0x4000,
     AT_RECURSIVE = 0x8000,

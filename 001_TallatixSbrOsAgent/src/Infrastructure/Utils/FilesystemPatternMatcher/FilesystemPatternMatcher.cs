@@ -4,11 +4,12 @@ using System.Text.RegularExpressions;
 namespace Tallatix.Sbr.OsAgent.Infrastructure.Utils.FilesystemPatternMatcher;
 
 /// <summary>
-/// Turns wildcard patterns into anchored regular expressions and caches them by pattern string.
+/// Turns wildcard patterns into anchored regular expressions and caches them by pattern string
+/// and subdirectory switch.
 /// </summary>
 internal class FilesystemPatternMatcher
 {
-    private readonly ConcurrentDictionary<string, Regex> _regexCache = new();
+    private readonly ConcurrentDictionary<(string, bool), Regex> _regexCache = new();
 
     public bool Match(string pattern, string path, bool withSubDir)
     {
@@ -18,7 +19,7 @@ internal class FilesystemPatternMatcher
         try
         {
             // Windows paths are case-insensitive, so the pattern and the path are both lowercased.
-            // The lowercased pattern is also the cache key.
+            // The lowercased pattern, with withSubDir, is also the cache key.
             if (OperatingSystem.IsWindows())
             {
                 pattern = pattern.ToLower();
@@ -35,7 +36,7 @@ internal class FilesystemPatternMatcher
 
     private bool MatchRegex(string pattern, string path, bool withSubDir)
     {
-        var regex = _regexCache.GetOrAdd(pattern, _ =>
+        var regex = _regexCache.GetOrAdd((pattern, withSubDir), _ =>
         {
             // Escaped \* and \? are parked as control characters so they stay literal. Bare * and
             // ? are parked so Regex.Escape leaves them alone.

@@ -65,6 +65,15 @@ public class BackupProgressValue : IProgressValue<BackupProgressValue>
         FailedFilesDelta = 0;
     }
 
+    /// <summary>
+    /// Takes off only the deltas that the request sent; those added since it was built stay.
+    /// </summary>
+    public void ClearDelta(BackupTaskProgressRequest sent)
+    {
+        FailedDirectoriesDelta -= sent.FailedDirectoriesDelta.GetValueOrDefault();
+        FailedFilesDelta -= sent.FailedFilesDelta.GetValueOrDefault();
+    }
+
     public void UpdateProgress(BackupProgressValue progress)
     {
         // Failure counts build deltas that reset after each send; every other field is a running

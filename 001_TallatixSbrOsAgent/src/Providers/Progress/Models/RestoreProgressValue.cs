@@ -66,6 +66,18 @@ public class RestoreProgressValue : IProgressValue<RestoreProgressValue>
         SuccessfulSizeDelta = 0;
     }
 
+    /// <summary>
+    /// Takes off only the deltas that the request sent; those added since it was built stay.
+    /// </summary>
+    public void ClearDelta(RestoreTaskProgressRequest sent)
+    {
+        FailedDirectoriesDelta -= sent.FailedDirectoriesDelta.GetValueOrDefault();
+        FailedFilesDelta -= sent.FailedFilesDelta.GetValueOrDefault();
+        ProcessedDirectoriesDelta -= sent.SuccessfulDirectoriesDelta.GetValueOrDefault();
+        ProcessedFilesDelta -= sent.SuccessfulFilesDelta.GetValueOrDefault();
+        SuccessfulSizeDelta -= sent.SuccessfulSizeDelta.GetValueOrDefault();
+    }
+
     public void UpdateProgress(RestoreProgressValue progress)
     {
         FailedDirectoriesDelta += progress.FailedDirectories;

@@ -55,9 +55,10 @@ internal class MissingParentProcessor : IMissingParentProcessor
 
         foreach (var missingPath in _missingPaths)
         {
-            // Substring match. A missing path inside an include keeps that include's rules with
-            // Directory narrowed to it. SingleOrDefault throws if more than one include matches.
-            var include = pathsToBackup.SingleOrDefault(w => missingPath.Contains(w.Directory));
+            // Path prefix match, so "/data" is not taken for "/data2/x". A missing path inside an
+            // include keeps that include's rules with Directory narrowed to it. SingleOrDefault
+            // throws if more than one include matches.
+            var include = pathsToBackup.SingleOrDefault(w => IsSameOrBelow(missingPath, w.Directory));
             if (include is not null)
             {
                 var directory = include with { Directory = missingPath };
@@ -65,12 +66,12 @@ internal class MissingParentProcessor : IMissingParentProcessor
             }
             else
             {
-                // The missing path lies above the include, so the whole original include is backed
-                // up again.
-                var originalInclude = pathsToBackup.SingleOrDefault(w => w.Directory.Contains(missingPath));
-                if (originalInclude is not null)
+                // The missing path lies above the includes, so each whole original include below
+                // it is backed up again.
+                var originalIncludes = pathsToBackup.Where(w => IsSameOrBelow(w.Directory, missingPath)).ToList();
+                if (originalIncludes.Count > 0)
                 {
-                    result.Add(originalInclude);
+                    result.AddRange(originalIncludes);
                 }
                 else
                 {
@@ -84,6 +85,9 @@ internal class MissingParentProcessor : IMissingParentProcessor
         _missingPaths.Clear();
         return result;
     }
+
+    private static bool IsSameOrBelow(string path, string directory) =>
+        path == directory || path.StartsWith(directory.TrimEnd('/') + "/");
 
     private async Task<List<string>> RemoveAndReturnMissingPathsAsync(CancellationToken cancellationToken)
     {
@@ -109,7 +113,8 @@ internal class MissingParentProcessor : IMissingParentProcessor
     private async Task FindMissingParentsUpToRootAsync(CancellationToken cancellationToken)
     {
         var newMissingDirectoriesGuid = new HashSet<string>();
-        var processedDirectoriesGuid = new HashSet<string>();
+        // Parent guid, and whether it is missing on the server.
+        var processedDirectoriesGuid = new Dictionary<string, bool>();
 
         async Task<string?> GetNonExistingParentOrExistingDirectoryGuidAsync(string guid)
         {
@@ -117,13 +122,15 @@ internal class MissingParentProcessor : IMissingParentProcessor
             {
                 var parentGuid = await GetParentGuidAsync(guid, cancellationToken);
                 // Each parent is visited at most once across all walks, so shared ancestors cost
-                // one server call.
-                if (!processedDirectoriesGuid.Add(parentGuid))
+                // one server call. A parent seen missing is walked above by the earlier walk; a
+                // parent seen present makes the current guid the highest missing folder here too.
+                if (processedDirectoriesGuid.TryGetValue(parentGuid, out var wasMissing))
                 {
-                    return null;
+                    return wasMissing ? null : guid;
                 }
                 
                 var missing = await IsFolderMissingOnServerAsync(parentGuid, cancellationToken);
+                processedDirectoriesGuid[parentGuid] = missing;
                 if (!missing)
                 {
                     // The parent exists on the server, so the current guid is the highest missing

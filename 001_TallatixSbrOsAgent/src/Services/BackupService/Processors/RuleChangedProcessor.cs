@@ -132,23 +132,23 @@ internal class RuleChangedProcessor : IRuleChangedProcessor
     }
 
     /// <summary>
-    /// On Windows, a drive root such as "C:\" of length 3 loses its trailing separator. Other paths
-    /// are returned unchanged.
+    /// On Windows, a drive root such as "C:/" (the path is in Unix form here) of length 3 loses its
+    /// trailing separator. Other paths are returned unchanged.
     /// </summary>
     private static string NormalizeEndings(string path)
     {
         var result = path;
 
-        if (OperatingSystem.IsWindows() && result.Length == 3 && result.EndsWith(Path.DirectorySeparatorChar))
-            result = result.TrimEnd(Path.DirectorySeparatorChar);
+        if (OperatingSystem.IsWindows() && result.Length == 3 && result.EndsWith('/'))
+            result = result.TrimEnd('/');
         
         return result;
     }
 
     private static bool IsRootFolderOfAnyInclude(List<string> pathsToBackup, string backupDirectoryPath)
     {
-        // This is a plain case-sensitive prefix test with no separator check, so "/data" also
-        // matches a root of "/database".
-        return pathsToBackup.Any(w => w.StartsWith(backupDirectoryPath));
+        // A case-sensitive prefix test up to a separator, so "/data" matches a root of "/data/x"
+        // but not of "/database".
+        return pathsToBackup.Any(w => w == backupDirectoryPath || w.StartsWith(backupDirectoryPath.TrimEnd('/') + "/"));
     }
 }

@@ -27,7 +27,8 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider.Models.FilesystemAtt
                 return false;
             }
 
-            return a.Equals(b);
+            // Through Equals(object), which returns false for a null or another platform's set.
+            return a.Equals((object?)b);
         }
 
         public static bool operator !=(FilesystemAttributes? a, FilesystemAttributes? b)

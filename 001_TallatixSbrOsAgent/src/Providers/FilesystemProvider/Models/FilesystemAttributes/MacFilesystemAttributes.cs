@@ -46,7 +46,9 @@ internal class MacFilesystemAttributes(
 
     public override int GetHashCode()
     {
-        return HashCode.Combine(ModifyTime, StatusChangeTime, BirthTime, AccessPermission, UserId, GroupId);
+        // Times compare with a tolerance and a missing birth time is ignored, so only the fields
+        // that Equals compares exactly are hashed.
+        return HashCode.Combine(AccessPermission, UserId, GroupId, IsLink, Symlink);
     }
 
     /// <summary>

@@ -75,7 +75,7 @@ internal class WindowsFilesystemAttributes(FileAttributes attributes, DateTimeOf
         /// <summary>
         /// A null left side equals only a null right side; otherwise this defers to Equals(object).
         /// </summary>
-        public static bool operator ==(AccessControlObject? a, AccessControlObject? b) => a is null ? b is null : a.Equals(b);
+        public static bool operator ==(AccessControlObject? a, AccessControlObject? b) => a is null ? b is null : a.Equals((object?)b);
         public static bool operator !=(AccessControlObject? a, AccessControlObject? b) => !(a == b);
 
         public override int GetHashCode()

@@ -2,12 +2,15 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Tallatix.Sbr.OsAgent.Infrastructure.Helpers;
 
 namespace Tallatix.Sbr.OsAgent.Services.BackupService.DataSources.ChangedFiles;
 
 sealed class ChangedFilesProvider : IChangedFilesProvider
 {
-    internal const string ChangedFilesPath = "/tmp/changedfiles.json";
+    // In the agent's own data folder, beside its configuration, not in a folder that every user
+    // can write to.
+    internal static string ChangedFilesPath => Path.Combine(PathHelper.AppDataPath, "changedfiles.json");
 
     static readonly JsonSerializerOptions SerializerOptions = new()
     {
