@@ -73,7 +73,7 @@ public class FilterBackupTests
     /// The scan root of an include whose pattern has a long folder name before a wildcard.
     /// </summary>
     [Fact]
-    public void ScanRoot_OfLongNameBeforeWildcard_IsFoundAtOnce()
+    public async Task ScanRoot_OfLongNameBeforeWildcard_IsFoundAtOnce()
     {
         var condition = new BackupRuleFilterConditionDTO { Comparator = BackupRuleFilterComparator.Contains, Value = "**/*" };
         var include = new BackupRuleRangeDTO
@@ -83,7 +83,7 @@ public class FilterBackupTests
         };
         var scan = Task.Run(() => Helpers.GetDirectoriesToScan(new NextTaskResponseBackupPolicyDTO { Rules = [new BackupRuleDTO { Includes = [include] }] }));
 
-        Assert.True(scan.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal("/tmp", scan.Result.Single().Directory);
+        Assert.Same(scan, await Task.WhenAny(scan, Task.Delay(TimeSpan.FromSeconds(10))));
+        Assert.Equal("/tmp", (await scan).Single().Directory);
     }
 }
