@@ -188,7 +188,7 @@ internal class App : BackgroundService
         
         lock (_processingTasks)
         {
-            tasksToFail = runningTasksFromServer.FindAll(serverTaskGuid => _processingTasks.All(cloudTaskGuid => cloudTaskGuid != serverTaskGuid));
+            tasksToFail = runningTasksFromServer.FindAll(serverTaskGuid => _processingTasks.All(processingTaskGuid => processingTaskGuid != serverTaskGuid));
         }
 
         // Nothing is missing here, so the database is never opened.

@@ -12,10 +12,10 @@ internal static class ApplicationMigration
     public static void ApplyApplicationMigration(IServiceProvider serviceProvider)
     {
         HideFiles();
-        ChangeServerPortName(serviceProvider.GetRequiredService<IConfigurationProvider>());
+        ChangeServerPort(serviceProvider.GetRequiredService<IConfigurationProvider>());
     }
     
-    private static void ChangeServerPortName(IConfigurationProvider configurationProvider)
+    private static void ChangeServerPort(IConfigurationProvider configurationProvider)
     {
         // Only a registered agent whose address ends in "8585" is rewritten. After one rewrite the
         // suffix no longer matches, so later runs leave the address alone.
@@ -24,10 +24,10 @@ internal static class ApplicationMigration
         if(configurationProvider.IsRegistered is false) return;
         
         // Replace changes every "8585" in the string, e.g. "host:8585" becomes "host:15900".
-        var newServerPort = configurationProvider.ServerAddress.Replace("8585", "15900");
+        var newServerAddress = configurationProvider.ServerAddress.Replace("8585", "15900");
         // The whole address is stored again together with the existing guid, secret and name, so
         // only the port changes.
-        configurationProvider.SetAgentCredentials(newServerPort, configurationProvider.AgentGuid, configurationProvider.AgentSecret, configurationProvider.Name);
+        configurationProvider.SetAgentCredentials(newServerAddress, configurationProvider.AgentGuid, configurationProvider.AgentSecret, configurationProvider.Name);
     }
 
     /// <summary>
@@ -88,18 +88,18 @@ internal static class ApplicationMigration
         {
             // Leading dots are stripped from the file name, e.g. "/data/.settings" gives
             // "/data/settings".
-            var newconfigurationFileFilename = Path.Combine(Path.GetDirectoryName(configurationFile) ?? string.Empty, 
+            var undottedConfigurationFilename = Path.Combine(Path.GetDirectoryName(configurationFile) ?? string.Empty, 
                 Path.GetFileName(configurationFile).TrimStart('.'));
-            var databaseFileFilename = Path.Combine(Path.GetDirectoryName(database) ?? string.Empty, 
+            var undottedDatabaseFilename = Path.Combine(Path.GetDirectoryName(database) ?? string.Empty, 
                 Path.GetFileName(database).TrimStart('.'));
             
             
             // File.Move without overwrite throws when the target already exists.
-            if(File.Exists(newconfigurationFileFilename))
-                File.Move(newconfigurationFileFilename, configurationFile);
+            if(File.Exists(undottedConfigurationFilename))
+                File.Move(undottedConfigurationFilename, configurationFile);
             
-            if(File.Exists(databaseFileFilename))
-                File.Move(databaseFileFilename, database);
+            if(File.Exists(undottedDatabaseFilename))
+                File.Move(undottedDatabaseFilename, database);
         }
     }
 }

@@ -179,7 +179,7 @@ internal class MacPlatformInvoke
     
     internal static byte[] Getxattr(string filename, string name)
     {      
-        var names = Array.Empty<byte>();
+        var value = Array.Empty<byte>();
         var options = XattrOptions.XATTR_NOFOLLOW | XattrOptions.XATTR_SHOWCOMPRESSION;
         // A null buffer with size 0 asks only for the value length. The second call then fills a
         // buffer of exactly that size.
@@ -187,7 +187,7 @@ internal class MacPlatformInvoke
         // 0 is the length of an empty value, which the second call could not fill.
         if (returnCode == 0)
         {
-            return names;
+            return value;
         }
 
         if (returnCode < 0) //Some error occurred
@@ -199,8 +199,8 @@ internal class MacPlatformInvoke
                 $"Platform invoke '{nameof(GetxattrLocal)}' return error no '{errorNumber}', with message '{errorMessage}'");
         }
 
-        names = new byte[returnCode];
-        returnCode = GetxattrLocal(filename, name, names, names.Length, 0, (int) options);
+        value = new byte[returnCode];
+        returnCode = GetxattrLocal(filename, name, value, value.Length, 0, (int) options);
         if (returnCode <= 0)  //Some error occurred
         {
             var errorNumber = Marshal.GetLastPInvokeError();
@@ -210,7 +210,7 @@ internal class MacPlatformInvoke
 
         }
 
-        return names;
+        return value;
     }
 
 

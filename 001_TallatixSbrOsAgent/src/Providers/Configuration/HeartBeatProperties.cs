@@ -16,11 +16,11 @@ internal sealed class HeartBeatProperties
 
     public static HeartBeatProperties ParseLines(string[] lines)
     {
-        var obj = new HeartBeatProperties();
+        var properties = new HeartBeatProperties();
 
         if (lines == null)
         {
-            return obj;
+            return properties;
         }
 
         // A missing or unreadable field keeps the one-minute default, and so do null lines. A
@@ -28,9 +28,9 @@ internal sealed class HeartBeatProperties
         if (PropertiesProvider.TryGetValueForField<HeartBeatProperties, int>(
             ParameterPrefix, lines, HeartBeatMinField, out var minutes))
         {
-            obj.HeartbeatInterval = TimeSpan.FromMinutes(minutes);
+            properties.HeartbeatInterval = TimeSpan.FromMinutes(minutes);
         }
 
-        return obj;
+        return properties;
     }
 }

@@ -255,13 +255,13 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
         private void SetFileAccessControl(string path, ObjectType objectType,  WindowsFilesystemAttributes attributes)
         {
             if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-            FileInfo di = new(ConvertToUNCPath(path));
+            FileInfo fi = new(ConvertToUNCPath(path));
 
-            FileSecurity currentAccessControl = di.GetAccessControl();
-            di.Attributes = attributes.Attributes;
+            FileSecurity currentAccessControl = fi.GetAccessControl();
+            fi.Attributes = attributes.Attributes;
 
             SetFileSystemSecurity(path, objectType, currentAccessControl, attributes.AccessControl);
-            di.SetAccessControl(currentAccessControl);
+            fi.SetAccessControl(currentAccessControl);
         }
         
         [SuppressMessage("Usage", "CA1416:Validate platform compatibility", Justification = "The method is already annotated with [SupportedOSPlatform(\"windows\")] on the calling level.")]
@@ -316,10 +316,10 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
 
                 foreach (var rule in attributes.AuditRules)
                 {
-                    FileSystemAuditRule fssa = new(new SecurityIdentifier(rule.IdentityReference), rule.FileSystemRights,
+                    FileSystemAuditRule auditRule = new(new SecurityIdentifier(rule.IdentityReference), rule.FileSystemRights,
                         rule.InheritanceFlags, rule.PropagationFlags, rule.AuditFlags);
 
-                    currentAccessControl.AddAuditRule(fssa);
+                    currentAccessControl.AddAuditRule(auditRule);
                 }
             }
             catch (Exception e)
@@ -429,20 +429,20 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
         private List<AuditRuleRecord> GetAuditRules(AuthorizationRuleCollection collection)
         {
             if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-            var accessRules = new List<AuditRuleRecord>();
-            var fileSystemAccessRules = GetFileSystemAccessRules<FileSystemAuditRule>(collection);
-            foreach (var accessRule in fileSystemAccessRules)
+            var auditRules = new List<AuditRuleRecord>();
+            var fileSystemAuditRules = GetFileSystemAccessRules<FileSystemAuditRule>(collection);
+            foreach (var auditRule in fileSystemAuditRules)
             {
-                accessRules.Add(new AuditRuleRecord(
-                    accessRule.FileSystemRights,
-                    accessRule.AuditFlags,
-                    accessRule.IdentityReference.Value,
-                    accessRule.IsInherited,
-                    accessRule.InheritanceFlags,
-                    accessRule.PropagationFlags));
+                auditRules.Add(new AuditRuleRecord(
+                    auditRule.FileSystemRights,
+                    auditRule.AuditFlags,
+                    auditRule.IdentityReference.Value,
+                    auditRule.IsInherited,
+                    auditRule.InheritanceFlags,
+                    auditRule.PropagationFlags));
             }
 
-            return accessRules;
+            return auditRules;
         }
 
         /// <summary>

@@ -42,14 +42,14 @@ internal sealed class LoggerConfig
     {
         var result = new LoggerConfig();
 
-        if (PropertiesProvider.TryGetValueForField<LoggerConfig, int>(ParameterPrefix, lines, nameof(FileSizeLimitMB), out var val))
-            result.FileSizeLimitMB = val;
-        if (PropertiesProvider.TryGetValueForField<LoggerConfig, int>(ParameterPrefix, lines, nameof(FileCount), out var val2))
-            result.FileCount = val2 == 0 ? null : val2;
-        if (PropertiesProvider.TryGetValueForField<LoggerConfig, LogLevel>(ParameterPrefix, lines, nameof(Level), out var val3))
-            result.Level = val3;
-        if (PropertiesProvider.TryGetValueForField<LoggerConfig, bool>(ParameterPrefix, lines, nameof(Console), out var val4))
-            result.Console = val4;
+        if (PropertiesProvider.TryGetValueForField<LoggerConfig, int>(ParameterPrefix, lines, nameof(FileSizeLimitMB), out var fileSizeLimitMB))
+            result.FileSizeLimitMB = fileSizeLimitMB;
+        if (PropertiesProvider.TryGetValueForField<LoggerConfig, int>(ParameterPrefix, lines, nameof(FileCount), out var fileCount))
+            result.FileCount = fileCount == 0 ? null : fileCount;
+        if (PropertiesProvider.TryGetValueForField<LoggerConfig, LogLevel>(ParameterPrefix, lines, nameof(Level), out var level))
+            result.Level = level;
+        if (PropertiesProvider.TryGetValueForField<LoggerConfig, bool>(ParameterPrefix, lines, nameof(Console), out var console))
+            result.Console = console;
 
         return result;
     }

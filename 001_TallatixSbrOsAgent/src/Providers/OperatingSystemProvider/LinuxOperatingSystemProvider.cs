@@ -53,15 +53,15 @@ internal class LinuxOperatingSystemProvider : IOperatingSystemProvider
             {
                 // comm holds the kernel's short process name, at most 15 characters plus a
                 // trailing newline.
-                var cmdlinePath = Path.Combine(dir, "comm");
-                if (!File.Exists(cmdlinePath))
+                var processNamePath = Path.Combine(dir, "comm");
+                if (!File.Exists(processNamePath))
                     continue;
-                var cmdline = await File.ReadAllTextAsync(cmdlinePath, cancellationToken);
-                if (string.IsNullOrEmpty(cmdline))
+                var processName = await File.ReadAllTextAsync(processNamePath, cancellationToken);
+                if (string.IsNullOrEmpty(processName))
                     continue;
 
                 // Whole names only: "X" must not match "Xvfb" or any other name holding an X.
-                if (processNames.Contains(cmdline.Trim()))
+                if (processNames.Contains(processName.Trim()))
                     return true;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)

@@ -69,7 +69,7 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService
                 .Select(s => s.Includes!)
                 .SelectMany(s => s);
 
-            List<BackupService.DirectoryWithIncludes> selectMany = ranges
+            List<BackupService.DirectoryWithIncludes> directoriesToScan = ranges
                 .Where(w => w.Type == BackupRuleRangeType.Directory)
                 .Select(s =>
                 {
@@ -140,7 +140,7 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService
                 .SelectMany(s => s)
                 .ToList();
 
-            return selectMany;
+            return directoriesToScan;
         }
 
         public static string GetParentProtectedObjectGuid(string path, Dictionary<string, string> directoriesCache)
@@ -177,7 +177,7 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService
 
         private static List<string> ExtractDirectoryForScan(string pattern)
         {
-            List<string> panelsForScanning = [];
+            List<string> directoriesForScanning = [];
 
             var match = ExtractDirectoryForScanRegex.Match(pattern);
 
@@ -219,17 +219,17 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService
                         chars[0] = letter.First();
                         var directoryWithFixedDriveLetter = new string(chars);
 
-                        panelsForScanning.Add(directoryWithFixedDriveLetter);
+                        directoriesForScanning.Add(directoryWithFixedDriveLetter);
                     }
                 }
             }
 
-            if (panelsForScanning.Count == 0)
+            if (directoriesForScanning.Count == 0)
             {
                 return new[] { directory }.ToList();
             }
 
-            return panelsForScanning;
+            return directoriesForScanning;
         }
     }
 }

@@ -172,7 +172,7 @@ internal class BackupService : IBackupService
             { { "", backupTask.RootGuid } }; // key is the full path on the os-client, value is the object's guid
 
 
-        var temporaryBackupTask = BenchmarkHelper.TimeMeasureAsync(_taskContext.Logger, nameof(BackupService),
+        var scanTask = BenchmarkHelper.TimeMeasureAsync(_taskContext.Logger, nameof(BackupService),
             nameof(BackupAsync), sourceDescription, async () =>
             {
                 try
@@ -226,8 +226,8 @@ internal class BackupService : IBackupService
         // Awaiting the first task to finish rethrows its failure at once. A failed scan still sets
         // the scan-complete signals, so the sending pipeline drains and ends on its own.
         // WhenAll then waits for the other task to end.
-        await await Task.WhenAny(temporaryBackupTask, sendToServerTask);
-        await Task.WhenAll(temporaryBackupTask, sendToServerTask);
+        await await Task.WhenAny(scanTask, sendToServerTask);
+        await Task.WhenAll(scanTask, sendToServerTask);
     }
 
     private async Task<List<NullObject<TransferObject, FilteredObject>>> ProcessParentDirectoriesAsync(
@@ -474,20 +474,20 @@ internal class BackupService : IBackupService
 
     private async Task UpdateDirectoryCacheAsync(string currentPath, Dictionary<string, string> directoriesCache, CancellationToken cancellationToken)
     {
-        var database = await _taskContext.Database.GetDirectoryInformationAsync(currentPath, cancellationToken);
+        var directory = await _taskContext.Database.GetDirectoryInformationAsync(currentPath, cancellationToken);
         // An unknown path leaves the cache unchanged, so the caller creates the directory on the
         // server.
-        if (database != null)
+        if (directory != null)
         {
-            if (database.ProtectedObjectGuid == null)
+            if (directory.ProtectedObjectGuid == null)
             {
-                throw new ArgumentNullException(database.ProtectedObjectGuid,
+                throw new ArgumentNullException(directory.ProtectedObjectGuid,
                     $"Field {nameof(BackupDirectory.ProtectedObjectGuid)} is not set for object with path '{currentPath}'");
             }
 
             // Add throws on a duplicate. The caller only calls this method for paths missing from
             // the cache.
-            directoriesCache.Add(currentPath, database.ProtectedObjectGuid);
+            directoriesCache.Add(currentPath, directory.ProtectedObjectGuid);
             _taskContext.Logger.Debug(nameof(ServerService), nameof(ProcessParentDirectoriesAsync),
                 "Add folder '{folder}' to cache", currentPath);
         }

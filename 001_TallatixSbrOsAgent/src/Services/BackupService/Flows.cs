@@ -123,7 +123,7 @@ internal class Flows
     {
         while (!cancellationToken.IsCancellationRequested)
         {
-            FilteredObject obj;
+            FilteredObject filteredObject;
             try
             {
                 // A closed channel ends the enumeration. Cancellation also ends it quietly instead
@@ -133,7 +133,7 @@ internal class Flows
                     yield break;
                 }
 
-                obj = await _filesToSendChannel.ReadAsync(cancellationToken);
+                filteredObject = await _filesToSendChannel.ReadAsync(cancellationToken);
             }
             catch (ChannelClosedException)
             {
@@ -144,7 +144,7 @@ internal class Flows
                 yield break;
             }
 
-            yield return obj;
+            yield return filteredObject;
         }
     }
 
@@ -503,11 +503,11 @@ internal class Flows
         }
     }
 
-    private void ReportFailProgress(FilteredObject temporaryObject)
+    private void ReportFailProgress(FilteredObject filteredObject)
     {
-        ArgumentNullException.ThrowIfNull(temporaryObject.FileSystemInfo, nameof(temporaryObject.FileSystemInfo));
+        ArgumentNullException.ThrowIfNull(filteredObject.FileSystemInfo, nameof(filteredObject.FileSystemInfo));
 
-        if (temporaryObject.FileSystemInfo.IsDirectory)
+        if (filteredObject.FileSystemInfo.IsDirectory)
         {
             _progressProvider.ReportProgress(new BackupProgressValue { FailedDirectories = 1 });
         }

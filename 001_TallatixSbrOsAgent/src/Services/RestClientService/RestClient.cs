@@ -457,9 +457,9 @@ internal class RestClient : IRestClient
             ResponseOrException(response);
             endReceived = response!.TheEnd == true;
 
-            var res = response.Map ??= new List<BatchMetadataDTO>();
+            var batches = response.Map ??= new List<BatchMetadataDTO>();
 
-            foreach (var metadataDto in res.SelectMany(item => item.List ?? Enumerable.Empty<MetadataDTO>(),
+            foreach (var metadataDto in batches.SelectMany(item => item.List ?? Enumerable.Empty<MetadataDTO>(),
                          (item, metadataDto) => new {item, metadataDto}).Where(a => OperatingSystem.IsWindows()).Select(a => a.metadataDto))
             {
                 metadataDto.Path = metadataDto.Path?.TrimStart('/');
@@ -467,7 +467,7 @@ internal class RestClient : IRestClient
 
             yield return response;
 
-            if (res.Count == 0)
+            if (batches.Count == 0)
             {
                 await _retryTimespan.DelayNotFail(cancellationToken);
                 waitTime += _retryTimespan;

@@ -228,13 +228,13 @@ internal class ServerService : IServerService
         // ServerUnavailableException.
         try
         {
-            var task = await asyncMapper.Invoke();
+            var result = await asyncMapper.Invoke();
             lock (this)
             {
                 _lastSocketExceptionTime = null;
             }
 
-            return task;
+            return result;
         }
         catch (Exception e) when (e.IsSocketException() || e is ServerTimeoutException)
         {

@@ -80,9 +80,9 @@ internal sealed class FilesystemBackupDataSource : IBackupDataSource
                     continue;
                 }
 
-                var d = _fileSystemProvider.GetDirectoryInfo(pathAndFilters.Directory);
+                var rootDirectory = _fileSystemProvider.GetDirectoryInfo(pathAndFilters.Directory);
 
-                yield return (d, pathAndFilters.IncludeRules);
+                yield return (rootDirectory, pathAndFilters.IncludeRules);
             }
 
             // ScanPath runs even when the root directory check failed, so the scanner decides what
