@@ -119,9 +119,9 @@ public static class Program
     }
 
     private static IHostBuilder RemoveDefaultJsonConfigurations(
-        this IHostBuilder buider
+        this IHostBuilder builder
     ) {
-        return buider.ConfigureAppConfiguration((hostingContext, config) =>
+        return builder.ConfigureAppConfiguration((hostingContext, config) =>
         {
             // Copied to a list first because the sources are removed while iterating. This drops
             // the appsettings JSON sources added by the default builder.

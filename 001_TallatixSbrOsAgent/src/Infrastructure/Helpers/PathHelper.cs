@@ -17,7 +17,7 @@ public static class PathHelper
         get
         {
             var appDataPath =
-                Environment.GetEnvironmentVariable(DataPathEnviromentVariableName);
+                Environment.GetEnvironmentVariable(DataPathEnvironmentVariableName);
             if (string.IsNullOrEmpty(appDataPath))
             {
                 if (OperatingSystem.IsWindows())
@@ -48,7 +48,7 @@ public static class PathHelper
         }
     }
 
-    private const string DataPathEnviromentVariableName = "OS_AGENT_DATA_PATH";
+    private const string DataPathEnvironmentVariableName = "OS_AGENT_DATA_PATH";
 
     /// <summary>
     /// Unlike AppDataPath, this folder is never created here.
@@ -57,7 +57,7 @@ public static class PathHelper
     {
         get
         {
-            var logsPath = Environment.GetEnvironmentVariable(LogsPathEnviromentVariableName);
+            var logsPath = Environment.GetEnvironmentVariable(LogsPathEnvironmentVariableName);
             if (!string.IsNullOrEmpty(logsPath))
             {
                 return logsPath;
@@ -83,7 +83,7 @@ public static class PathHelper
         }
     }
 
-    private const string LogsPathEnviromentVariableName = "OS_AGENT_LOG_PATH";
+    private const string LogsPathEnvironmentVariableName = "OS_AGENT_LOG_PATH";
 
     /// <summary>
     /// Makes an absolute path relative so it can be nested under another folder. For example

@@ -251,7 +251,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             }
         }
 
-        private static long GetMillisecondsFromStatXTimestamp(StatTimeStamp timestamp)
+        private static long GetMillisecondsFromStatTimestamp(StatTimeStamp timestamp)
         {
             // This is the same conversion as on Linux: 1700000000 s and 123456789 ns give
             // 1700000000123 ms, with the sub-millisecond part truncated.
@@ -262,7 +262,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
 
         private static DateTimeOffset GetDateTimeOffsetFromTimeStamp(StatTimeStamp timestamp)
         {
-            return GetMillisecondsFromStatXTimestamp(timestamp).UnixMillisecondsToDateTimeOffset();
+            return GetMillisecondsFromStatTimestamp(timestamp).UnixMillisecondsToDateTimeOffset();
         }
     }
 }

@@ -13,9 +13,9 @@ internal class SystemProcessProvider : ISystemProcessProvider
     public async Task<BlockDevicesOutput> GetBlockDevicesLinuxAsync(CancellationToken cancellationToken)
     {
         // -J makes lsblk emit JSON, and -o limits it to the columns BlockDevicesOutput reads.
-        var lsblKOutput = await RunProcessAsync("lsblk", "-Jo name,fstype,uuid,mountpoint", cancellationToken);
+        var lsblkOutput = await RunProcessAsync("lsblk", "-Jo name,fstype,uuid,mountpoint", cancellationToken);
         
-        return JsonConvert.DeserializeObject<BlockDevicesOutput>(lsblKOutput) ?? throw new InvalidOperationException($"Can't deserialize to type '{nameof(BlockDevicesOutput)}' from value '{lsblKOutput}'");
+        return JsonConvert.DeserializeObject<BlockDevicesOutput>(lsblkOutput) ?? throw new InvalidOperationException($"Can't deserialize to type '{nameof(BlockDevicesOutput)}' from value '{lsblkOutput}'");
     }
 
     public async Task<FindmntOutput> GetMountInformations(CancellationToken cancellationToken)

@@ -206,7 +206,7 @@ internal class BackupService : IBackupService
                         current => ProcessParentDirectoriesAsync(directoriesCache, current, cancellationToken)))
                     .WithAttributes(CreateNamedFailSupervisionStrategy(flowName: "ProcessParentDirectoriesFlow"))
                     .Via(_flows.CalculateFileChecksumFlow(
-                        transferObject => CalculateChecksum(transferObject, backupTask.ChecksumComparision,
+                        transferObject => CalculateChecksum(transferObject, backupTask.ChecksumComparison,
                             cancellationToken), cancellationToken))
                     .WithAttributes(CreateNamedFailSupervisionStrategy(flowName: "CalculateFileChecksumFlow"))
                     .Via(_flows.SendMetadataFlow(InterruptTaskIfNeeded, cancellationToken))
@@ -493,11 +493,11 @@ internal class BackupService : IBackupService
         }
     }
 
-    private async Task CalculateChecksum(TransferObject transferObject, bool checksumComparision,
+    private async Task CalculateChecksum(TransferObject transferObject, bool checksumComparison,
         CancellationToken cancellationToken)
     {
         // With comparison disabled, Checksum is left unset.
-        if (!checksumComparision)
+        if (!checksumComparison)
         {
             return;
         }

@@ -17,7 +17,7 @@ internal class BackupTask : AgentTask
     /// <summary>
     /// Checksum comparison stays on unless the policy explicitly turns it off.
     /// </summary>
-    public bool ChecksumComparision => _nextTaskResponse.BackupPolicy?.ChecksumComparison ?? true;
+    public bool ChecksumComparison => _nextTaskResponse.BackupPolicy?.ChecksumComparison ?? true;
     /// <summary>
     /// Only the first rule's timestamp is used; an empty or missing rule list throws.
     /// </summary>

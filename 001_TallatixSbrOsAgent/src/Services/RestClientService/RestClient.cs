@@ -372,12 +372,12 @@ internal class RestClient : IRestClient
     {
         ArgumentNullException.ThrowIfNull(metadata.FileSize, "Metadata.FileSize");
 
-        return Task.FromResult<Stream>(new ChunkedReadStream(metadata.FileSize.Value, async overallBytesReaded =>
+        return Task.FromResult<Stream>(new ChunkedReadStream(metadata.FileSize.Value, async overallBytesRead =>
         {
-            var bytesRemain = metadata.FileSize - overallBytesReaded;
+            var bytesRemain = metadata.FileSize - overallBytesRead;
             var chunkSize = bytesRemain > _chunkSize ? _chunkSize : bytesRemain;
 
-            string? contentRange = new RangeHeaderValue(overallBytesReaded, overallBytesReaded + chunkSize)
+            string? contentRange = new RangeHeaderValue(overallBytesRead, overallBytesRead + chunkSize)
                 .ToString();
 
             var response = await _apiClient.ProtectedObjects[metadata.Guid][metadata.PovGuid].Transfer.GetAsync(c =>
