@@ -2,7 +2,6 @@ namespace Tallatix.Sbr.OsAgent;
 
 using System.Runtime.ExceptionServices;
 using Microsoft.Extensions.Hosting;
-using Tallatix.Sbr.OsAgent.Providers.Logger;
 using Tallatix.Sbr.OsAgent.Services.RestClientService;
 using Providers.Logger;
 using Services;

@@ -9,8 +9,7 @@ internal static class DateTimeExtensions
         {
             throw new ArgumentException($"Provided time is not in UTC but '{dateTime.Kind}'");
         }
-        var dateTimeOffset = new DateTimeOffset(dateTime);
-        return dateTimeOffset.ToUnixTimeMilliseconds();
+        return new DateTimeOffset(dateTime).ToUnixTimeMilliseconds();
     }
     
     public static DateTimeOffset UnixMillisecondsToDateTimeOffset(this long milliseconds)

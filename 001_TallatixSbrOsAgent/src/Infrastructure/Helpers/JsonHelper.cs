@@ -100,10 +100,9 @@ public static class JsonHelper
     {
         try
         {
-            var result = JsonConvert.DeserializeObject(jsonValue, returnType, EnumToStringConversionSettings) ??
-                         throw new InvalidOperationException(
-                             $"Can't deserialize value '{jsonValue}' to object '{returnType}'");
-            return result;
+            return JsonConvert.DeserializeObject(jsonValue, returnType, EnumToStringConversionSettings) ??
+                   throw new InvalidOperationException(
+                       $"Can't deserialize value '{jsonValue}' to object '{returnType}'");
         }
         catch (Exception exception)
         {

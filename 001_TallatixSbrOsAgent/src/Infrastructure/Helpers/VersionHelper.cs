@@ -20,8 +20,7 @@ internal static class VersionHelper
 
     private static T GetCustomAttribute<T>(Assembly assembly) where T : Attribute
     {
-        var attribute = assembly.GetCustomAttribute<T>() ?? throw new InvalidOperationException("Can't get T");
-        return attribute;
+        return assembly.GetCustomAttribute<T>() ?? throw new InvalidOperationException("Can't get T");
     }
 
     /// <summary>

@@ -96,7 +96,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
 
                     if (!drives.Contains(drive, StringComparer.InvariantCultureIgnoreCase))
                     {
-                        _taskContext.Logger.Warning(nameof(WindowsFilesystemProvider), nameof(VssSetupDrives), $"Provided path '{{Path}}' doesn't belong to any drive", path);
+                        _taskContext.Logger.Warning(nameof(WindowsFilesystemProvider), nameof(VssSetupDrives), "Provided path '{Path}' doesn't belong to any drive", path);
                         continue;
                     }
 
@@ -142,7 +142,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             }
             catch (Exception e)
             {
-                _taskContext.Logger.Warning(nameof(WindowsFilesystemProvider), nameof(GetFilesystemAttributes), e, $"Can't get attributes for '{{FullName}}'", info.FullName);
+                _taskContext.Logger.Warning(nameof(WindowsFilesystemProvider), nameof(GetFilesystemAttributes), e, "Can't get attributes for '{FullName}'", info.FullName);
             }
 
             return null;
@@ -162,7 +162,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             if (string.IsNullOrEmpty(protectedObject.Metadata))
             {
                 string type = protectedObject.Type == ObjectType.File? "file" : "directory";
-                _taskContext.Logger.Warning(nameof(WindowsFilesystemProvider), nameof(SetFilesystemAttributes), $"Missing metadata for {{Type}} '{{Path}}'", type, combined);
+                _taskContext.Logger.Warning(nameof(WindowsFilesystemProvider), nameof(SetFilesystemAttributes), "Missing metadata for {Type} '{Path}'", type, combined);
                 return;
             }
             if (JsonHelper.ToFilesystemAttributes(protectedObject.Metadata) is not WindowsFilesystemAttributes attributes) return;
@@ -325,7 +325,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             catch (Exception e)
             {
                 string type = objectType == ObjectType.File? "file" : "directory";
-                _taskContext.Logger.Warning(nameof(WindowsFilesystemProvider), nameof(SetFileSystemSecurity), e, $"Can't set attributes for {{Type}} '{{Path}}'", type, path);
+                _taskContext.Logger.Warning(nameof(WindowsFilesystemProvider), nameof(SetFileSystemSecurity), e, "Can't set attributes for {Type} '{Path}'", type, path);
             }
         }
 

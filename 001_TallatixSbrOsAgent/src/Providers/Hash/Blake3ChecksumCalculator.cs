@@ -11,8 +11,6 @@ internal class Blake3ChecksumCalculator : IChecksumCalculator
         var blake3Hash = await hashAlgorithm.ComputeHashAsync(stream, cancellationToken);
         // Hex-encodes the digest in lowercase without dashes; for example, bytes 0A 1B become
         // "0a1b".
-        var stringHash = BitConverter.ToString(blake3Hash).Replace("-", string.Empty).ToLower();
-
-        return stringHash;
+        return BitConverter.ToString(blake3Hash).Replace("-", string.Empty).ToLower();
     }
 }

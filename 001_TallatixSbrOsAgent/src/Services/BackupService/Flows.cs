@@ -556,9 +556,8 @@ internal class Flows
                     break;
                 }
 
-                var socketErrorCode = socketException.SocketErrorCode;
                 _taskContext.Logger.Error(nameof(Flows), callerMemberName,
-                    "Failed for object: '{ObjectId}' SocketError: {SocketError}", objectId, socketErrorCode);
+                    "Failed for object: '{ObjectId}' SocketError: {SocketError}", objectId, socketException.SocketErrorCode);
                 break;
             case ErrorCode.OtherError:
                 _taskContext.Logger.Error(nameof(Flows), callerMemberName, ex,

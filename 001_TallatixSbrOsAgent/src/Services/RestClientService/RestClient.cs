@@ -459,8 +459,8 @@ internal class RestClient : IRestClient
 
             var batches = response.Map ??= new List<BatchMetadataDTO>();
 
-            foreach (var metadataDto in batches.SelectMany(item => item.List ?? Enumerable.Empty<MetadataDTO>(),
-                         (item, metadataDto) => new {item, metadataDto}).Where(a => OperatingSystem.IsWindows()).Select(a => a.metadataDto))
+            foreach (var metadataDto in batches.SelectMany(item => item.List ?? Enumerable.Empty<MetadataDTO>())
+                         .Where(_ => OperatingSystem.IsWindows()))
             {
                 metadataDto.Path = metadataDto.Path?.TrimStart('/');
             }
@@ -635,8 +635,7 @@ internal class RestClient : IRestClient
     [return: NotNull]
     private static T ResponseOrException<T>([NotNull] T value)
     {
-        var response = value;
-        return response ?? throw new InvalidOperationException("Missing response from server");
+        return value ?? throw new InvalidOperationException("Missing response from server");
     }
 
     private async Task<Stream> ResponseAsStreamAsync(RequestInformation requestInfo,

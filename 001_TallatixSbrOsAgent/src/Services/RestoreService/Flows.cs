@@ -49,8 +49,7 @@ internal class Flows
     public Flow<BatchMetadataDTO, RestoreNullObject<MetadataDTO>, NotUsed> FilterFlow(RestoreTask restoreTask) =>
         Flow.Create<BatchMetadataDTO>()
             .SelectMany(s => _filter.Filter(restoreTask, s))
-            .Where(w => !w.NullObject.IsNull)
-            .Select(w => w);
+            .Where(w => !w.NullObject.IsNull);
 
     public Flow<RestoreNullObject<MetadataDTO>, RestoreObject, NotUsed> GetObjectFlow(string _, CancellationToken cancellationToken) =>
         Flow.Create<RestoreNullObject<MetadataDTO>>()

@@ -61,8 +61,7 @@ internal class MissingParentProcessor : IMissingParentProcessor
             var include = pathsToBackup.SingleOrDefault(w => IsSameOrBelow(missingPath, w.Directory));
             if (include is not null)
             {
-                var directory = include with { Directory = missingPath };
-                result.Add(directory);
+                result.Add(include with { Directory = missingPath });
             }
             else
             {
