@@ -4,6 +4,7 @@ using Tallatix.Sbr.OsAgent.Infrastructure.Extensions;
 using Tallatix.Sbr.OsAgent.Services.RestClientService.Exceptions;
 using Tallatix.Sbr.OsAgent.Services.Server;
 using Tallatix.Sbr.OsServer.Models;
+using ServerErrorCode = Tallatix.Sbr.OsAgent.Services.RestClientService.Exceptions.ErrorCode;
 
 namespace Tallatix.Sbr.OsAgent.Providers.ErrorHandler;
 
@@ -58,11 +59,11 @@ internal class ErrorHandler : IErrorHandler
                 return interruptTaskException.ErrorCode;
             case ServerUnavailableException:
                 return ErrorCode.SystemServerUnavailable;
-            case ServerException { ErrorResponse.ErrorCode: 3013 }:
+            case ServerException { ErrorResponse.ErrorCode: (int)ServerErrorCode.TASK_NOT_FOUND }:
                 return ErrorCode.ServerTaskNotFound;
-            case ServerException { ErrorResponse.ErrorCode: 3007 }:
+            case ServerException { ErrorResponse.ErrorCode: (int)ServerErrorCode.TASK_NOT_RUNNING }:
                 return ErrorCode.ServerTaskNotRunning;
-            case ServerException { ErrorResponse.ErrorCode: 3012 }:
+            case ServerException { ErrorResponse.ErrorCode: (int)ServerErrorCode.NO_SPACE_ON_STAGING }:
                 return ErrorCode.ServerNoSpaceOnStagging;
             case IOException ioException:
                 var code = ioException.HResult & 0xFFFF;

@@ -59,7 +59,7 @@ internal abstract class ProgressProviderBase : IDisposable, IProgressProvider
                 _sendLock.Release();
             }
         }
-        catch (ServerException e) when (e.ErrorResponse.ErrorCode is 3007 or 3013)
+        catch (ServerException e) when (e.ErrorResponse.ErrorCode is (int)ErrorCode.TASK_NOT_RUNNING or (int)ErrorCode.TASK_NOT_FOUND)
         {
             _taskContext.Logger.Error(nameof(ProgressProviderBase), nameof(SendProgressAsync), e);
             _taskContext.ErrorHandler.SetError(_taskContext.TaskGuid, e);

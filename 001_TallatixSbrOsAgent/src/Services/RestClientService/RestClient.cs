@@ -125,13 +125,13 @@ internal class RestClient : IRestClient
         {
             var nextTask = await _getNextTaskPolicy.ExecuteAsync(_ => _apiClient.Tasks.Next.GetAsync(c =>
             {
-                c.Headers.Add("sbr-agent-guid", _configuration.AgentGuid);
+                c.Headers.Add(HeaderNames.AgentGuid, _configuration.AgentGuid);
             }, cancellationToken), cancellationToken);
 
             return (nextTask?.NewTask, nextTask?.RunningTasks, nextTask?.FeatureToggles);
         }
         catch (ServerException e)
-            when (e.ErrorResponse.ErrorCode is 1000 or 1002)
+            when (e.ErrorResponse.ErrorCode is (int)ErrorCode.AGENT_IS_DECOMMISSIONED or (int)ErrorCode.AGENT_NOT_REGISTERED)
         {
             throw;
         }
@@ -234,9 +234,9 @@ internal class RestClient : IRestClient
             try
             {
                 return ResponseOrException(await _apiClient.ProtectedObjects.Dir.Metadata.PostAsync(request,
-                    c => { c.Headers.Add("sbr-task-guid", _taskGuid); }, cancellationToken))!;
+                    c => { c.Headers.Add(HeaderNames.TaskGuid, _taskGuid); }, cancellationToken))!;
             }
-            catch (ServerException e) when (e.ErrorResponse.ErrorCode is 3012)
+            catch (ServerException e) when (e.ErrorResponse.ErrorCode is (int)ErrorCode.NO_SPACE_ON_STAGING)
             {
                 if (currentRetryCount >= NoSpaceOnStagingRetryCount)
                 {
@@ -315,14 +315,14 @@ internal class RestClient : IRestClient
                             await _apiClient.ProtectedObjects.Transfer.PostAsync(chunkStream,
                                 c =>
                                 {
-                                    c.Headers.Add("content-range", headerContentRange.ToString());
-                                    c.Headers.Add("sbr-task-guid", _taskGuid);
-                                    c.Headers.Add("sbr-transfer-guid", transferGuid);
+                                    c.Headers.Add(HeaderNames.ContentRange, headerContentRange.ToString());
+                                    c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
+                                    c.Headers.Add(HeaderNames.TransferGuid, transferGuid);
                                     c.Options.SetTimeout(_transferTimeout);
                                 }, cancellationToken);
                             break;
                         }
-                        catch (ServerException e) when (e.ErrorResponse.ErrorCode is 3012)
+                        catch (ServerException e) when (e.ErrorResponse.ErrorCode is (int)ErrorCode.NO_SPACE_ON_STAGING)
                         {
                             if (currentRetryCount >= NoSpaceOnStagingRetryCount)
                             {
@@ -382,8 +382,8 @@ internal class RestClient : IRestClient
 
             var response = await _apiClient.ProtectedObjects[metadata.Guid][metadata.PovGuid].Transfer.GetAsync(c =>
             {
-                c.Headers.Add("sbr-task-guid", _taskGuid);
-                c.Headers.Add("range", contentRange);
+                c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
+                c.Headers.Add(HeaderNames.Range, contentRange);
             }, cancellationToken);
             ArgumentNullException.ThrowIfNull(response, nameof(response));
             return response;
@@ -401,7 +401,7 @@ internal class RestClient : IRestClient
             .ToList();
 
         return _apiClient.ProtectedObjects.TransferFinished.PostAsync(transferFinished,
-            c => { c.Headers.Add("sbr-task-guid", _taskGuid); }, cancellationToken);
+            c => { c.Headers.Add(HeaderNames.TaskGuid, _taskGuid); }, cancellationToken);
     }
 
     public async Task<List<ProtectedObjectDTO>?> ProtectedObjectGetChildren(string objectGuid,
@@ -413,7 +413,7 @@ internal class RestClient : IRestClient
 
         void ConfigureOptions(RequestConfiguration<Tallatix.Sbr.OsServer.ProtectedObjects.Item.Children.ChildrenRequestBuilder.ChildrenRequestBuilderGetQueryParameters> c)
         {
-            c.Headers.Add("sbr-task-guid", _taskGuid);
+            c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
             
             if (filterObjects is not null)
             {
@@ -452,7 +452,7 @@ internal class RestClient : IRestClient
         {
             var response = await _apiClient.ProtectedObjects.Metadata.GetAsync(c =>
             {
-                c.Headers.Add("sbr-task-guid", _taskGuid);
+                c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
             }, cancellationToken);
             ResponseOrException(response);
             endReceived = response!.TheEnd == true;
@@ -506,7 +506,7 @@ internal class RestClient : IRestClient
                 var response = ResponseOrException(
                     await _apiClient.ProtectedObjects.File.Metadata.PostAsync(metadataRequestList, c =>
                     {
-                        c.Headers.Add("sbr-task-guid", _taskGuid);
+                        c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
                         c.Options.SetTimeout(_metadataTimeout);
                     }, cancellationToken));
 
@@ -522,7 +522,7 @@ internal class RestClient : IRestClient
                         s.TransferNeeded.Value);
                 }).ToList();
             }
-            catch (ServerException e) when (e.ErrorResponse.ErrorCode is 3012)
+            catch (ServerException e) when (e.ErrorResponse.ErrorCode is (int)ErrorCode.NO_SPACE_ON_STAGING)
             {
                 if (currentRetryCount >= NoSpaceOnStagingRetryCount)
                 {
@@ -543,7 +543,7 @@ internal class RestClient : IRestClient
         CancellationToken cancellationToken)
     {
         return await _apiClient.ProtectedObjects[objectGuid].GetAsync(
-            config => config.Headers.Add("sbr-task-guid", _taskGuid), cancellationToken);
+            config => config.Headers.Add(HeaderNames.TaskGuid, _taskGuid), cancellationToken);
     }
 
     #endregion
@@ -575,7 +575,7 @@ internal class RestClient : IRestClient
         return ResponseOrException(
             await _apiClient.ProtectedObjects[protectedObjectGuid].Async.DeleteAsync(c =>
             {
-                c.Headers.Add("sbr-task-guid", _taskGuid);
+                c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
             }, cancellationToken));
     }
 
@@ -588,7 +588,7 @@ internal class RestClient : IRestClient
         CancellationToken cancellationToken)
     {
         await _apiClient.ProtectedObjects[protectedObjectGuid]
-            .DeleteAsync(c => c.Headers.Add("sbr-task-guid", _taskGuid), cancellationToken);
+            .DeleteAsync(c => c.Headers.Add(HeaderNames.TaskGuid, _taskGuid), cancellationToken);
     }
 
     public async Task AgentSendHeartBeatAsync(string agentGuid, CancellationToken cancellationToken)
@@ -600,7 +600,7 @@ internal class RestClient : IRestClient
     {
         await _apiClient.ProtectedObjects.CancelUpload[transferGuid].PostAsync(c =>
         {
-            c.Headers.Add("sbr-task-guid", _taskGuid);
+            c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
         }, cancellationToken);
     }
 
@@ -609,7 +609,7 @@ internal class RestClient : IRestClient
         return ResponseOrException(
             await _apiClient.Metadata.Prepare.PostAsync(c =>
             {
-                c.Headers.Add("sbr-task-guid", _taskGuid);
+                c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
             }, cancellationToken));
     }
 
@@ -617,7 +617,7 @@ internal class RestClient : IRestClient
     {
         var requestInformation = _apiClient.Metadata.Download.ToGetRequestInformation(c =>
         {
-            c.Headers.Add("sbr-task-guid", _taskGuid);
+            c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
         });
 
         return await ResponseAsStreamAsync(requestInformation, cancellationToken);
@@ -627,7 +627,7 @@ internal class RestClient : IRestClient
     {
         await _apiClient.Metadata.Release.PostAsync(c =>
         {
-            c.Headers.Add("sbr-task-guid", _taskGuid);
+            c.Headers.Add(HeaderNames.TaskGuid, _taskGuid);
         }, cancellationToken);
     }
 

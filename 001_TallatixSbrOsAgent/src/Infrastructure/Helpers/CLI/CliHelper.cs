@@ -231,7 +231,7 @@ internal static class CliHelper
             // as they are.
             throw ApplicationExitCodeException.RegisterCantConnect(serverAddress);
         }
-        catch (ServerException exception) when (exception.ErrorResponse.ErrorCode is 1001)
+        catch (ServerException exception) when (exception.ErrorResponse.ErrorCode is (int)ErrorCode.INCORRECT_CREDENTIALS)
         {
             // Server error code 1001 is reported as wrong credentials; other server errors
             // propagate.

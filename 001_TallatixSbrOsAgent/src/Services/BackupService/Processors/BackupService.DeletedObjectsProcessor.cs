@@ -122,7 +122,7 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService.Processors
             {
                 await _serverService.DeleteDirectoryAsync(backupDirectory.ProtectedObjectGuid, cancellationToken);
             }
-            catch (ServerException ex) when(ex.ErrorResponse.ErrorCode == 3009)
+            catch (ServerException ex) when(ex.ErrorResponse.ErrorCode == (int)ErrorCode.OBJECT_NOT_FOUND)
             {
                 _taskContext.Logger.Error("DeletedObjectsProcessor", nameof(DeleteDirectoryAsync), "Directory with id '{ObjectGuid}' not found on the server: '{Message}'", [backupDirectory.ProtectedObjectGuid, ex.ErrorResponse.Message]);
                 _progressProvider.ReportProgress(new BackupProgressValue() { FailedDirectories = 1 });
@@ -154,7 +154,7 @@ namespace Tallatix.Sbr.OsAgent.Services.BackupService.Processors
             {
                 await _serverService.DeleteFileAsync(backupFile.ProtectedObjectGuid, cancellationToken);
             }
-            catch (ServerException ex) when(ex.ErrorResponse.ErrorCode == 3009)
+            catch (ServerException ex) when(ex.ErrorResponse.ErrorCode == (int)ErrorCode.OBJECT_NOT_FOUND)
             {
                 _taskContext.Logger.Error("DeletedObjectsProcessor", nameof(DeleteFileAsync), "File with id '{ObjectGuid}' not found on the server: '{Message}'", [backupFile.ProtectedObjectGuid, ex.ErrorResponse.Message]);
                 _progressProvider.ReportProgress(new BackupProgressValue() { FailedFiles = 1 });

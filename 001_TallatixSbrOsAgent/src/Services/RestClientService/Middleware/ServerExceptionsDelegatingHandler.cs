@@ -5,6 +5,7 @@ using Tallatix.Sbr.OsAgent.Providers.Configuration;
 using Tallatix.Sbr.OsAgent.Providers.Logger;
 using Tallatix.Sbr.OsAgent.Providers.OperatingSystemProvider;
 using Tallatix.Sbr.OsAgent.Services.RestClientService.Exceptions;
+using Tallatix.Sbr.OsAgent.Services.RestClientService.Models;
 
 namespace Tallatix.Sbr.OsAgent.Services.RestClientService.Middleware;
 
@@ -39,7 +40,7 @@ internal class ServerExceptionsDelegatingHandler : DelegatingHandler
         using (response)
         {
             if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable
-                && response.Headers.TryGetValues("Range", out var range))
+                && response.Headers.TryGetValues(HeaderNames.Range, out var range))
             {
                 throw new RangeException(RangeHeaderValue.Parse(range.First()));
             }
