@@ -120,7 +120,7 @@ namespace Tallatix.Sbr.OsAgent.Providers.FilesystemProvider
             if (string.IsNullOrEmpty(protectedObject.Metadata))
             {
                 string objectType = protectedObject.Type == ObjectType.FILE ? "file" : "directory";
-                _taskContext.Logger.Warning(nameof(LinuxFilesystemProvider), nameof(SetFilesystemAttributes), "Missing metadata for {Type} '{Path}'", objectType, fullPath);
+                _taskContext.Logger.Warning(nameof(MacFilesystemProvider), nameof(SetFilesystemAttributes), "Missing metadata for {Type} '{Path}'", objectType, fullPath);
                 return;
             }
 

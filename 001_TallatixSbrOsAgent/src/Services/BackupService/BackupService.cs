@@ -488,7 +488,7 @@ internal class BackupService : IBackupService
             // Add throws on a duplicate. The caller only calls this method for paths missing from
             // the cache.
             directoriesCache.Add(currentPath, directory.ProtectedObjectGuid);
-            _taskContext.Logger.Debug(nameof(ServerService), nameof(ProcessParentDirectoriesAsync),
+            _taskContext.Logger.Debug(nameof(BackupService), nameof(ProcessParentDirectoriesAsync),
                 "Add folder '{folder}' to cache", currentPath);
         }
     }
