@@ -36,7 +36,7 @@ public static class JsonHelper
         
         var rawAttributesMetadata = JObject.Parse(attributesMetadata);
         var value = (rawAttributesMetadata.GetValue("Type") ?? throw new InvalidOperationException("Can't get type of attributes '" + attributesMetadata + "'")).ToObject<FilesystemAttributeType>();
-        FilesystemAttributes result = value switch
+        return value switch
         {
             FilesystemAttributeType.Windows => rawAttributesMetadata.ToObject<WindowsFilesystemAttributes>() ??
                                            throw new SerializationException(
@@ -51,8 +51,6 @@ public static class JsonHelper
                                               $"Can't deserialize '{attributesMetadata}' to '{nameof(MacFilesystemAttributes)}'"),
             _ => throw new PlatformNotSupportedException("Platform 'result' is not supported")
         };
-
-        return result;
     }
     
     internal static string? FromFilesystemAttributes(FilesystemAttributes filesystemAttributes)
